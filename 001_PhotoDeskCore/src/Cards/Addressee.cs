@@ -1,0 +1,14 @@
+namespace PhotoDesk.Core.Cards;
+
+/// <summary>
+/// Wer die Karte bekommt.
+/// </summary>
+public enum Addressee
+{
+    /// <summary>
+    /// Recipient categories; the card text depends on which one is chosen.
+    /// </summary>
+    Woman, Man,
+    Mother, Father, Grandmother, Grandfather, Child,
+    Friend, Colleague,
+}

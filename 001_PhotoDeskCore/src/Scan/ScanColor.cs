@@ -1,0 +1,4 @@
+namespace PhotoDesk.Core.Scan;
+
+/// <summary>Farb- oder Graustufen-Scan.</summary>
+public enum ScanColor { Color, Gray }

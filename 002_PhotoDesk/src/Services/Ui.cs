@@ -1,0 +1,28 @@
+using PhotoDesk.Core.Library;
+
+using Visibility = Microsoft.UI.Xaml.Visibility;
+using Thickness = Microsoft.UI.Xaml.Thickness;
+
+namespace PhotoDesk.Services;
+
+// Пересечения с UI, общие для нескольких окон: видимость по условию в однострочнике
+// x:Bind и оформление выделенной ячейки нужны и галерее, и просмотру фото.
+public static class Ui
+{
+    public static Visibility Visible(bool value) => value ? Visibility.Visible : Visibility.Collapsed;
+    public static Visibility Collapsed(bool value) => value ? Visibility.Collapsed : Visibility.Visible;
+
+    // Выделенная ячейка получает окантовку в 3 px.
+    public static Thickness SelectionBorder(bool selected) => new(selected ? 3 : 0);
+    public static double SelectionDim(bool selected) => selected ? 0.8 : 1;
+
+    /// <summary>Непрозрачность отметки выделения: видна только у выделенной ячейки.</summary>
+    public static double SelectionOpacity(bool selected) => selected ? 1 : 0;
+
+    public static string SuggestionGlyph(SuggestionKind kind) => kind switch
+    {
+        SuggestionKind.SimilarContent => "\uE77B",     // людей
+        SuggestionKind.SamePlace      => "\uE707",     // место
+        _                             => "\uE8F1",     // месяц
+    };
+}
