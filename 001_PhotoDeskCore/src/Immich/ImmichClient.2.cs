@@ -347,7 +347,7 @@ public sealed partial class ImmichClient : IDisposable
     }
 
     /// Raw bytes of an asset's thumbnail or preview (edited or not), or of a person's face.
-    public async Task<byte[]> GetMediaAsync(string id, MediaKind kind, CancellationToken ct)
+    public async Task<byte[]> GetMediaAsync(string id, MediaKind kind, CancellationToken ct = default)
     {
         // Edited variants return the image with any crop or rotate applied; PreviewUnedited
         // fetches the original for comparison.

@@ -19,6 +19,25 @@ public sealed class SyncService
 
     public SyncService(LibraryDb db) => _db = db;
 
+    /// <summary>
+    /// Синхронизация; если сервер отвечает, что тип запроса устарел, тип заменяется на указанный
+    /// сервером и проход повторяется.
+    /// </summary>
+    public async Task<SyncResult> RunAsync(Immich.ImmichClient client, IProgress<int>? progress, CancellationToken ct)
+    {
+        while (true)
+        {
+            try { return await RunOnceAsync(client, progress, ct).ConfigureAwait(false); }
+            catch (Immich.ImmichApiException ex) when (DeprecatedType.Matches(ex.Message) is { Count: > 0 } found
+                && found.Any(m => _types.Contains(m.Groups[1].Value) && !_types.Contains(m.Groups[2].Value)))
+            {
+                foreach (Match m in found)
+                    if (_types.IndexOf(m.Groups[1].Value) is var i and >= 0 && !_types.Contains(m.Groups[2].Value))
+                        _types[i] = m.Groups[2].Value;
+            }
+        }
+    }
+
     /// <summary>Возвращает число применённых записей.</summary>
     async Task<SyncResult> RunOnceAsync(Immich.ImmichClient client, IProgress<int>? progress, CancellationToken ct)
     {
@@ -231,5 +250,3 @@ public sealed class SyncService
     static readonly Regex DeprecatedType = new("SyncRequestType\\.(\\w+) is deprecated, use SyncRequestType\\.(\\w+)");
     static readonly Regex VersionSuffix = new(@"V\d+$");
 }
-
-public sealed record SyncResult(int Changes);

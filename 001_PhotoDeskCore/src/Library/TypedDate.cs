@@ -68,7 +68,7 @@ public static partial class TypedDate
             ? (new DateTime(year, 7, 1, 12, 0, 0), DatePrecision.Year)
             : day == 0
                 ? (new DateTime(year, month, 15, 12, 0, 0), DatePrecision.Month)
-                : (new DateTime(year, month, day) + time, hasTime ? DatePrecision.DayTime : DatePrecision.Day);
+                : (new DateTime(year, month, day) + time, hasTime ? DatePrecision.Time : DatePrecision.Day);
         return true;
     }
 

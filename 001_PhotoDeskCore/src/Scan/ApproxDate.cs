@@ -6,6 +6,9 @@ public sealed record ApproxDate(int Year, int? Month = null, int? Day = null)
     /// <summary>Unknown parts filled in: July 1 for a bare year, the 15th for a bare month, at noon.</summary>
     public DateTime ToDateTime() => new(Year, Month ?? 7, Day ?? (Month is null ? 1 : 15), 12, 0, 0);
 
+    /// <summary>How exact the date is: 0 a year, 1 a month, 2 a day.</summary>
+    public int Accuracy => Day is not null ? 2 : Month is not null ? 1 : 0;
+
     /// <summary>Readable date: "March 1945" or "17 July 1943" / "July 17, 1943".</summary>
     public override string ToString()
     {

@@ -1,10 +1,5 @@
 namespace PhotoDesk.Core.Scan;
 
-/// <summary>
-/// The ink color of a date stamp printed in the corner of a photo.
-/// </summary>
-public enum StampColor { Orange, Yellow }
-
 /// <summary>A rectangle of the scan holding the date stamp, in photo pixels, end-exclusive.</summary>
 public sealed record StampArea(StampColor Color, int X0, int Y0, int X1, int Y1)
 {

@@ -77,7 +77,7 @@ public sealed class UploadEngine
             var awaiting = store.Get(UploadState.Ready).Where(i => !i.Confirmed && i.Source == "manual").ToList();
             p.AwaitingConfirmation = awaiting.Count;
             p.AwaitingBytes = awaiting.Sum(i => i.Size);
-            p.Phase = awaiting.Count > 0 ? UploadPhase.Confirming : UploadPhase.Done;
+            p.Phase = awaiting.Count > 0 ? UploadPhase.WaitingForConfirmation : UploadPhase.Done;
             p.Message = awaiting.Count > 0 ? Lang.T("Проверка готова — подтвердите загрузку.") : Lang.T("Загрузка завершена.");
         }
         catch (OperationCanceledException)
@@ -95,7 +95,7 @@ public sealed class UploadEngine
 
     private async Task PrepareAsync(UploadProgress p, PauseGate pause, CancellationToken ct)
     {
-        var pending = store.Get(UploadState.New);
+        var pending = store.Get(UploadState.Pending);
         if (pending.Count == 0) return;
 
         p.Phase = UploadPhase.Preparing;
@@ -240,7 +240,7 @@ public sealed class UploadEngine
                 // A server-side duplicate still records its asset id. That asset is still filed
                 // into the album, so the selection gathers in one place.
                 uploadedIds[item.Id] = assetId;
-                store.SetState(item.Id, duplicate ? UploadState.Duplicate : UploadState.Uploaded, assetId);
+                store.SetState(item.Id, duplicate ? UploadState.Duplicate : UploadState.Done, assetId);
                 if (duplicate) p.Duplicate(); else p.Uploaded();
 
                 // The album map is shared by parallel uploads, so additions take the lock.
