@@ -342,8 +342,8 @@ public sealed class ImmichStubServer : IAsyncDisposable
             List<JsonElement> list = Has(b, "edits", out var l) ? [.. l.EnumerateArray()] : [];
             foreach (var e in list)
             {
-                var action = (Has(e, "action", out var act) ? act : e.GetProperty("op")).GetString()!;
-                var p = (Has(e, "parameters", out var par) ? par : e.GetProperty("p")).Clone();
+                if (!Has(e, "action", out var act) || !Has(e, "parameters", out var par)) return Error(400, "Each edit needs action and parameters");
+                var (action, p) = (act.GetString()!, par.Clone());
                 var ok = action switch
                 {
                     "rotate" => p.GetProperty("angle").GetInt32() % 90 == 0,

@@ -176,13 +176,13 @@ public sealed partial class ImmichClient : IDisposable
         if (f.From is { } f0)
         {
             // The dates are written as midnight UTC regardless of local time zone.
-            body["takenAfter"] = f0.ToString("yyyy-MM-dd'T'00:00:00.000'Z'");
+            body["takenAfter"] = f0.ToString("yyyy-MM-dd'T00:00:00.000Z'");
         }
         if (f.To is { } t0)
         {
             // The end date is inclusive: one day is added and used as the exclusive upper bound.
             // For example, To = 2020-03-05 sends takenBefore 2020-03-06T00:00:00.000Z.
-            body["takenBefore"] = t0.AddDays(1).ToString("yyyy-MM-dd'T'00:00:00.000'Z'");
+            body["takenBefore"] = t0.AddDays(1).ToString("yyyy-MM-dd'T00:00:00.000Z'");
         }
         if (f.Country is { } ct0)
         {
