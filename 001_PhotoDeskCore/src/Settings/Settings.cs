@@ -13,6 +13,8 @@ public sealed class AppDefaults
     public string LocalUrl { get; set; } = "";
     public string ExternalUrl { get; set; } = "";
     public string UpdateUrl { get; set; } = "";
+    /// <summary>Site that hosts gift albums; albums are uploaded to it and open from it by link.</summary>
+    public string GiftAlbumUrl { get; set; } = "https://photo-gifts.example/";
 
     /// <summary>
     /// Any read or parse failure, a missing file, or a JSON null all fall back to empty values, so
