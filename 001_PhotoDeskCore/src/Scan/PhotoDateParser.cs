@@ -94,7 +94,7 @@ public static class PhotoDateParser
     {
         string w = word.ToLowerInvariant();
         // This check runs before the stem loop because the stem "ма" would also match "март".
-        if (w.StartsWith("мая") || w == "май") return 5;          //падежи: мая, мае, маю
+        if (w.StartsWith("мая") || w is "май" or "мае" or "маю") return 5;         //падежи: мая, мае, маю
         for (int i = 0; i < MonthStems.Length; i++)
             if (i != 4 && w.StartsWith(MonthStems[i])) return i + 1;   // i==4 — "ма": май проверен выше
         return null;
