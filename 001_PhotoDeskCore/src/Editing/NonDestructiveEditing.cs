@@ -113,12 +113,12 @@ public sealed record EditState(int Angle, NormRect? Crop, bool HasUnsupported)
             var y = (int)Math.Round(c.Y1 * height);
             // The width and height are kept at 1 or more and never run past the image edge. For
             // example, x = 999 with a rounded width of 3 on a 1000 px image is cut to 1.
-            list.Add(new { op = "crop", p = new { x, y, width = Math.Max(1, Math.Min(width - x, (int)Math.Round(c.Width * width))), height = Math.Max(1, Math.Min(height - y, (int)Math.Round(c.Height * height))) } });
+            list.Add(new { action = "crop", parameters = new { x, y, width = Math.Max(1, Math.Min(width - x, (int)Math.Round(c.Width * width))), height = Math.Max(1, Math.Min(height - y, (int)Math.Round(c.Height * height))) } });
         }
         // The crop is written before the rotate, so its pixels are in the unrotated frame. Parse
         // reads a crop that precedes any rotate against the original frame, so a round trip keeps
         // the same rectangle.
-        if (Angle != 0) list.Add(new { op = "rotate", p = new { angle = Angle } });
+        if (Angle != 0) list.Add(new { action = "rotate", parameters = new { angle = Angle } });
         return list;
     }
 }
