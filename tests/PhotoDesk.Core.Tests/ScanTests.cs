@@ -110,7 +110,7 @@ public class ScanTests
         ['5'] = 0b1011011, ['6'] = 0b1011111, ['7'] = 0b1110000, ['8'] = 0b1111111, ['9'] = 0b1111011,
     };
 
-    static void Stamp(PixelImage img, int x, int y, string text, int h = 36, int w = 20, int t = 5)
+    static void Stamp(PixelImage img, int x, int y, string text, int h = 36, int w = 20, int t = 5, byte green = 140)
     {
         void Bar(int x0, int y0, int bw, int bh)
         {
@@ -118,7 +118,7 @@ public class ScanTests
                 for (int xx = x0; xx < x0 + bw; xx++)
                 {
                     int i = (yy * img.Width + xx) * 4;
-                    (img.Bgra[i], img.Bgra[i + 1], img.Bgra[i + 2]) = (40, 140, 250);
+                    (img.Bgra[i], img.Bgra[i + 1], img.Bgra[i + 2]) = (40, green, 250);
                 }
         }
         foreach (var ch in text)
@@ -191,6 +191,18 @@ public class ScanTests
         var area = Assert.Single(DateStamp.Find(photo));
         Assert.Equal([1, 3], area.Turns);
         Assert.Equal(new ApproxDate(2006, 7, 24), ReadStamp(photo)?.Date);
+    }
+
+    [Fact]
+    public void A_yellow_stamp_is_found_as_yellow_and_rendered_as_dark_ink_on_white()
+    {
+        var photo = Photo();
+        Stamp(photo, 60, 40, "'06 7 24", green: 235);
+
+        var area = Assert.Single(DateStamp.Find(photo));
+
+        Assert.Equal(StampColor.Yellow, area.Color);
+        Assert.Equal("'06 7 24", SevenSegment.Read(DateStamp.Prepare(photo, area)[0]));
     }
 
     [Fact]
