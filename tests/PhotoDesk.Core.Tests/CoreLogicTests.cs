@@ -170,6 +170,26 @@ public sealed class CoreLogicTests : IDisposable
     }
 
     [Fact]
+    public async Task PhotoFinder_WithAServer_TellsALibraryPhotoOfTheSameSizeByItsChecksum()
+    {
+        await using var live = await Live.StartAsync();
+        var original = live.Image("A/in-library.jpg");
+        var assetId = await live.UploadAsync(original);
+        var bytes = File.ReadAllBytes(original);
+        bytes[^10] ^= 0xFF;                      // same size, other content
+        var lookalike = Write("A/lookalike.jpg", bytes);
+        var copy = Write("A/copy.jpg", File.ReadAllBytes(original));
+
+        var finder = new PhotoFinder(new FinderStore(Path.Combine(_dir, "finder.db")), live.Client, [bytes.Length]);
+        var last = new Dictionary<string, FoundPhoto>();
+        finder.Found += photos => { foreach (var p in photos) last[p.Path] = p; };
+        await finder.RunAsync([Path.Combine(_dir, "A")], FinderMode.Full, new FinderProgress(), new PauseGate(), CancellationToken.None);
+
+        Assert.Equal((FoundStatus.InLibrary, assetId), (last[copy].Status, last[copy].AssetId));
+        Assert.Equal(FoundStatus.New, last[lookalike].Status);
+    }
+
+    [Fact]
     public async Task PhotoFinder_WaitsWhilePaused_AndAStopLeavesThePlaceUnfinished()
     {
         Write("A/a.png", Png(4000, 3000, 1000));
