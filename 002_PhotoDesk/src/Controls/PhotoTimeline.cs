@@ -17,6 +17,7 @@ using PhotoDesk.ViewModels;
 using PhotoDesk.Views;
 using Windows.System;
 using Windows.UI.Core;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace PhotoDesk.Controls;
 

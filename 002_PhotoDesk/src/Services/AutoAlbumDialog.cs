@@ -340,8 +340,5 @@ public static class AutoAlbumDialog
     };
 }
 
-/// <summary>Что вышло; Added — сколько фото добавил проход по существующим.</summary>
-public sealed record AutoAlbumResult(string AlbumId, string AlbumName, int Added);
-
 /// <summary>Что увидит окно: в альбоме / подходит и ещё не в альбоме / убрано вручную.</summary>
 public sealed record AutoAlbumPreview(int InAlbum, int Outside, int Removed);

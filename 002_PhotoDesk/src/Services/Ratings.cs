@@ -1,6 +1,3 @@
-using PhotoDesk.Core.AppCore;
-using PhotoDesk.Core.Immich.Models;
-
 namespace PhotoDesk.Services;
 
 /// <summary>

@@ -8,23 +8,13 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.ApplicationModel.Resources;
-using PhotoDesk.Constants;
 using PhotoDesk.Core;
 using PhotoDesk.Core.Backup;
-using PhotoDesk.Core.Conversion;
 using PhotoDesk.Core.Demo;
-using PhotoDesk.Core.Duplicates;
-using PhotoDesk.Core.Files;
 using PhotoDesk.Core.Finder;
-using PhotoDesk.Core.Formatting;
 using PhotoDesk.Core.Immich;
-using PhotoDesk.Core.Imports;
 using PhotoDesk.Core.Library;
 using PhotoDesk.Core.Settings;
-using PhotoDesk.Core.Sorting;
-using PhotoDesk.Core.Updates;
-using PhotoDesk.Enums;
-using PhotoDesk.Helpers;
 using PhotoDesk.Services;
 using Windows.Storage.Pickers;
 
@@ -32,26 +22,6 @@ namespace PhotoDesk.Views
 {
     public sealed partial class FinderPage : Page
     {
-        static readonly FinderStore Store = new();
-        static AppSettings Settings => AppServices.Settings;
-
-        List<FoundPhoto> _all = [];
-        readonly Dictionary<string, int> _index = new(StringComparer.OrdinalIgnoreCase); // путь → место в _all
-        readonly DispatcherQueueTimer _timer;
-        readonly ConcurrentQueue<IReadOnlyList<FoundPhoto>> _incoming = [];           // то, что принёс поиск, пока UI занят другим
-
-        readonly Dictionary<string, (TextBlock count, ProgressBar bar)> _placeViews = [];
-        List<string> _runRoots = [];
-        DateTime _runStarted;
-        Dictionary<string, PersonalAssessment> _assessments = [];   // путь → оценка
-        Dictionary<string, bool> _decisions = [];                   // путь → явное решение: true = личное, false = спам
-        bool _rescoring;
-        int _strictness;
-        CancellationTokenSource? _cts;
-        PauseGate? _pause;
-        FinderProgress? _progress;
-        DateTime? _searchedAt;
-
         #region Папки
 
         Border Place(string path, string title, string caption, HashSet<string> chosen, bool removable)

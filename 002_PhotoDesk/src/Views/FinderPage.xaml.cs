@@ -22,6 +22,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace PhotoDesk.Views;
 
@@ -30,8 +31,8 @@ public sealed partial class FinderPage : Page
     private static readonly FinderStore Store = new();
     private readonly HashSet<FoundKind> _kinds = [FoundKind.In, FoundKind.More, FoundKind.Less, FoundKind.Without, FoundKind.NoFaces];
     private List<FoundPhoto> _all = [];
-    private readonly Dictionary<string, int> _index = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentQueue<IReadOnlyList<FoundPhoto>> _incoming = new();
+    private readonly Dictionary<string, int> _index = new(StringComparer.OrdinalIgnoreCase); // путь → место в _all
+    private readonly ConcurrentQueue<IReadOnlyList<FoundPhoto>> _incoming = new(); // то, что принёс поиск, пока UI занят другим
     private readonly DispatcherQueueTimer _timer;
     private readonly ObservableCollection<FinderFolderRow> _folderRows = [];
     private ObservableCollection<FinderPhotoTile> _tiles = [];
@@ -40,8 +41,8 @@ public sealed partial class FinderPage : Page
     private DateTime _runStarted;                  // только папки, обработанные ПОСЛЕ этого момента, — «готово»
     private string _folder = "";
     private FoundStatus? _status = FoundStatus.Family;
-    private Dictionary<string, PersonalAssessment> _assessments = new(StringComparer.OrdinalIgnoreCase);
-    private Dictionary<string, bool> _decisions = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, PersonalAssessment> _assessments = new(StringComparer.OrdinalIgnoreCase);   // путь → оценка
+    private Dictionary<string, bool> _decisions = new(StringComparer.OrdinalIgnoreCase);   // путь → явное решение: true = личное, false = спам
     private int _ticks;
     private bool _rescoring;
     private bool _opened;
