@@ -646,7 +646,7 @@ public sealed partial class MainWindow : Window
                     .Select(m => (Year: m.Data.Year!.Value,
                                   Assets: (IReadOnlyList<string>)m.Assets.Select(a => a.Id).ToList()))
                     .ToList();
-                Navigate(typeof(DeskPage), new DeskArgs(desk, 0, OpenPictureView: DemoMode.StartPage == "desk-picture"));
+                Navigate(typeof(DeskPage), new DeskArgs(desk, 0, ShowPicture: DemoMode.StartPage == "desk-picture"));
                 break;
             case "scan":
             case "scan-results":
@@ -753,7 +753,7 @@ public sealed partial class MainWindow : Window
                 case SuggestionKind.Person:
                     Navigate(typeof(SearchPage), new SearchArgs(new SearchFilter { PersonIds = [suggestion.Id] }));
                     break;
-                case SuggestionKind.City:
+                case SuggestionKind.Place:
                     Navigate(typeof(SearchPage), new SearchArgs(new SearchFilter { City = suggestion.Id }));
                     break;
                 case SuggestionKind.Album:

@@ -16,7 +16,7 @@ public static class ImmichBackupApi
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public static async Task<List<ServerAsset>> ListAllAssetsAsync(this ImmichClient client,
-        IProgress<int>? progress, CancellationToken ct)
+        IProgress<int>? progress = null, CancellationToken ct = default)
     {
         var result = new List<ServerAsset>();
         const int pageSize = 1000;
@@ -90,7 +90,7 @@ public static class ImmichBackupApi
         }
     }
 
-    public static async Task UploadDatabaseDumpAsync(this ImmichClient client, string path, CancellationToken ct)
+    public static async Task UploadDatabaseDumpAsync(this ImmichClient client, string path, CancellationToken ct = default)
     {
         // The file stays open until the multipart post finishes, since StreamContent reads from it
         // lazily.
@@ -103,10 +103,10 @@ public static class ImmichBackupApi
         await client.PostMultipartAsync("admin/database-backups/upload", form, ct).ConfigureAwait(false);
     }
 
-    public static Task StartDatabaseRestoreAsync(this ImmichClient client, string dumpFileName, CancellationToken ct)
+    public static Task StartDatabaseRestoreAsync(this ImmichClient client, string dumpFileName, CancellationToken ct = default)
         => client.PostAsync("admin/maintenance", new { action = "restore_database", restoreBackupFilename = dumpFileName }, ct);
 
-    public static async Task<MaintenanceStatus> GetMaintenanceStatusAsync(this ImmichClient client, CancellationToken ct)
+    public static async Task<MaintenanceStatus> GetMaintenanceStatusAsync(this ImmichClient client, CancellationToken ct = default)
     {
         using var doc = await client.GetJsonDocumentAsync("admin/maintenance/status", ct).ConfigureAwait(false);
         var e = doc.RootElement;

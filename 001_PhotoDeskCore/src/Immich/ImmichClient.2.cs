@@ -58,7 +58,7 @@ public sealed partial class ImmichClient : IDisposable
     public ImmichCredentials Credentials { get; }
 
     /// Email/password sign-in — happens once; the returned token is what gets saved.
-    public static async Task<LoginResponseDto> LoginAsync(string serverUrl, string email, string password, CancellationToken ct)
+    public static async Task<LoginResponseDto> LoginAsync(string serverUrl, string email, string password, CancellationToken ct = default)
     {
         using HttpClient http = new() { BaseAddress = new Uri(NormalizeApiUrl(serverUrl) + "/"), Timeout = TimeSpan.FromSeconds(30) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd(UserAgent);
@@ -136,14 +136,14 @@ public sealed partial class ImmichClient : IDisposable
         => GetJsonAsync<List<TimeBucketDto>>("timeline/buckets" + query.ToQueryString(), ct);
     public Task<TimeBucketAssetsDto> GetTimeBucketAsync(string timeBucket, TimelineQuery query, CancellationToken ct)
         => GetJsonAsync<TimeBucketAssetsDto>("timeline/bucket" + query.ToQueryString() + "&timeBucket=" + Uri.EscapeDataString(timeBucket), ct);
-    public Task<List<AlbumDto>> GetAlbumsAsync(CancellationToken ct) => GetJsonAsync<List<AlbumDto>>("albums", ct);
+    public Task<List<AlbumDto>> GetAlbumsAsync(CancellationToken ct = default) => GetJsonAsync<List<AlbumDto>>("albums", ct);
 
     /// The "On this day" memories for the given day.
-    public Task<List<MemoryDto>> GetOnThisDayAsync(DateOnly day, CancellationToken ct)
+    public Task<List<MemoryDto>> GetOnThisDayAsync(DateOnly day, CancellationToken ct = default)
         => GetJsonAsync<List<MemoryDto>>($"memories?type=on_this_day&for={day:yyyy-MM-dd}", ct);
 
     /// All people without the hidden ones, paged 1000 at a time.
-    public async Task<List<PersonDto>> GetAllPeopleAsync(CancellationToken ct)
+    public async Task<List<PersonDto>> GetAllPeopleAsync(CancellationToken ct = default)
     {
         List<PersonDto> result = [];
         int page = 1;
@@ -163,7 +163,7 @@ public sealed partial class ImmichClient : IDisposable
     }
 
     /// Library-wide photo search (POST /search/smart) — one call, first page only.
-    public async Task<List<AssetDto>> SmartSearchAsync(Library.SearchFilter f, int size, CancellationToken ct)
+    public async Task<List<AssetDto>> SmartSearchAsync(Library.SearchFilter f, int size, CancellationToken ct = default)
     {
         Dictionary<string, object?> body = new()
         {
@@ -232,7 +232,7 @@ public sealed partial class ImmichClient : IDisposable
         return result?.Assets.Items ?? [];
     }
 
-    public Task<AssetDetailDto> GetAssetAsync(string id, CancellationToken ct) => GetJsonAsync<AssetDetailDto>("assets/" + id, ct);
+    public Task<AssetDetailDto> GetAssetAsync(string id, CancellationToken ct = default) => GetJsonAsync<AssetDetailDto>("assets/" + id, ct);
 
     /// Favorite/visibility in bulk.
     public Task UpdateAssetsAsync(IReadOnlyCollection<string> ids, bool? isFavorite = null, string? visibility = null, CancellationToken ct = default)
@@ -252,20 +252,20 @@ public sealed partial class ImmichClient : IDisposable
     }
 
     /// Sets an asset's description by hand.
-    public Task SetDescriptionAsync(string assetId, string description, CancellationToken ct)
+    public Task SetDescriptionAsync(string assetId, string description, CancellationToken ct = default)
         => SendAsync(HttpMethod.Put, "assets/" + assetId, new { description }, ct);
 
     /// Comments on an album or an asset activity (one or the other) — type=comment.
-    public Task<List<ActivityDto>> GetCommentsAsync(string albumId, string? assetId, CancellationToken ct)
+    public Task<List<ActivityDto>> GetCommentsAsync(string albumId, string? assetId, CancellationToken ct = default)
         => GetJsonAsync<List<ActivityDto>>($"activities?albumId={albumId}&assetId={assetId}&type=comment", ct);
 
-    public async Task AddCommentAsync(string albumId, string? assetId, string comment, CancellationToken ct)
+    public async Task AddCommentAsync(string albumId, string? assetId, string comment, CancellationToken ct = default)
     {
         using JsonDocument _ = await PostJsonAsync("activities", new { albumId, assetId, type = "comment", comment }, ct).ConfigureAwait(false);
     }
 
     /// Person detail panel: the birthDate (null clears it).
-    public Task SetPersonBirthDateAsync(string personId, DateOnly? date, CancellationToken ct)
+    public Task SetPersonBirthDateAsync(string personId, DateOnly? date, CancellationToken ct = default)
         => SendAsync(HttpMethod.Put, "people/" + personId, new Dictionary<string, object?>
         {
             ["birthDate"] = date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
@@ -357,6 +357,7 @@ public sealed partial class ImmichClient : IDisposable
             MediaKind.Preview => $"assets/{id}/thumbnail?size=preview&edited=true",
             MediaKind.PreviewUnedited => $"assets/{id}/thumbnail?size=preview&edited=false",
             MediaKind.PersonFace => $"people/{id}/thumbnail",
+            MediaKind.Original => $"assets/{id}/thumbnail?size=fullsize&edited=false",
             _ => throw new ArgumentOutOfRangeException(nameof(kind)),
         };
         using HttpResponseMessage resp = await _http.GetAsync(url, ct).ConfigureAwait(false);

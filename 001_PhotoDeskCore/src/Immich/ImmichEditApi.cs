@@ -16,7 +16,7 @@ public static class ImmichEditApi
     /// /assets/{id}/original?edited=true.
     /// </summary>
     public static async Task<byte[]> DownloadOriginalBytesAsync(
-        this ImmichClient client, string id, bool edited, CancellationToken ct)
+        this ImmichClient client, string id, bool edited, CancellationToken ct = default)
     {
         // The response is disposed when this method returns, so the body is read fully into memory
         // before that happens.
@@ -31,7 +31,7 @@ public static class ImmichEditApi
     /// Immich docs: PUT /assets/copy.
     /// </summary>
     public static Task CopyAssociationsAsync(
-        this ImmichClient client, string sourceId, string targetId, CancellationToken ct)
+        this ImmichClient client, string sourceId, string targetId, CancellationToken ct = default)
         => client.PutJsonAsync("assets/copy",
             new { sourceId, targetId, favorite = true, visibility = true, album = true, sharedAlbum = true, stack = true },
             ct);
@@ -49,7 +49,7 @@ public static class ImmichEditApi
         double? longitude,
         string? description,
         int? rating,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var body = new Dictionary<string, object?>();
 
@@ -93,7 +93,7 @@ public static class ImmichEditApi
     /// Set just the capture date.
     /// </summary>
     public static Task SetDateTakenAsync(
-        this ImmichClient client, string id, DateTimeOffset taken, CancellationToken ct)
+        this ImmichClient client, string id, DateTimeOffset taken, CancellationToken ct = default)
         => client.PutJsonAsync(
             $"assets/{id}",
             new { dateTimeOriginal = taken.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", System.Globalization.CultureInfo.InvariantCulture) },
@@ -103,7 +103,7 @@ public static class ImmichEditApi
     /// Create a stack from the given assets. /stacks.
     /// </summary>
     public static async Task CreateStackAsync(
-        this ImmichClient client, IReadOnlyList<string> assetIds, CancellationToken ct)
+        this ImmichClient client, IReadOnlyList<string> assetIds, CancellationToken ct = default)
     {
         // The response document is parsed only to be disposed. Its content is ignored, so the call
         // is awaited purely for success or failure.

@@ -23,7 +23,7 @@ public static class ImmichFacesApi
     /// /faces?id=.
     /// </summary>
     public static async Task<List<FaceBox>> GetFacesAsync(
-        this ImmichClient client, string assetId, CancellationToken ct)
+        this ImmichClient client, string assetId, CancellationToken ct = default)
     {
         // The root is expected to be a JSON array. Any other shape makes EnumerateArray throw.
         using var doc = await client.GetJsonDocumentAsync($"faces?id={assetId}", ct)
@@ -78,7 +78,7 @@ public static class ImmichFacesApi
         string personId,
         string name,
         DateOnly? birthDate,
-        CancellationToken ct)
+        CancellationToken ct = default)
         => client.SendAsync(
             HttpMethod.Put,
             $"people/{personId}",
@@ -94,7 +94,7 @@ public static class ImmichFacesApi
     /// /people/{targetId}/merge.
     /// </summary>
     public static async Task MergePeopleAsync(
-        this ImmichClient client, string targetId, IReadOnlyCollection<string> ids, CancellationToken ct)
+        this ImmichClient client, string targetId, IReadOnlyCollection<string> ids, CancellationToken ct = default)
     {
         // The merge response is ignored. Only the completion of the call matters.
         using var doc = await client.PostJsonAsync(

@@ -14,4 +14,7 @@ public enum MediaKind
 
     /// <summary>Vorschau ohne Bearbeitung.</summary>
     PreviewUnedited,
+
+    /// <summary>Bild in voller Größe, ohne Bearbeitung.</summary>
+    Original,
 }

@@ -325,7 +325,7 @@ WHERE a.deleted_at IS NULL AND a.owner_id = $me
     }
 
     /// <summary>id → (имя файла, дата) для заданного набора ассетов.</summary>
-    public Dictionary<string, (string Name, DateTime Date)> GetFileNamesAndDates(IReadOnlyCollection<string> ids)
+    public Dictionary<string, (string FileName, DateTime DateTaken)> GetFileNamesAndDates(IReadOnlyCollection<string> ids)
     {
         var wanted = ids.ToHashSet();
         return GetFileNamesAndDates().Where(a => wanted.Contains(a.Id)).ToDictionary(a => a.Id, a => (a.Name, a.Date));

@@ -29,7 +29,7 @@ public static class AutoAlbumDialog
     /// <summary>true — условие изменилось.</summary>
     public static async Task<bool> ShowAsync(XamlRoot root, AlbumDto album)
     {
-        var rule = AutoAlbumService.Find(album.Id);
+        var rule = AutoAlbumService.Get(album.Id);
 
         StackPanel stack = new() { Spacing = 12 };
         stack.Children.Add(new TextBlock
@@ -105,7 +105,7 @@ public static class AutoAlbumDialog
                 // does not fetch the same thumbnail again; a null result is cached too.
                 if (!faces.TryGetValue(id, out ImageSource? source))
                 {
-                    faces[id] = source = await ImageLoader.FromBytesAsync(await AppServices.Media.GetAsync(id, MediaKind.FaceThumbnail), 64);
+                    faces[id] = source = await ImageLoader.FromBytesAsync(await AppServices.Media.GetAsync(id, MediaKind.PersonFace), 64);
                 }
 
                 picture.ProfilePicture = source;
@@ -251,7 +251,7 @@ public static class AutoAlbumDialog
         bool changed = false;
         ContentDialog dialog = new()
         {
-            Title = "Автоальбом «" + album.Name + "»",
+            Title = "Автоальбом «" + album.AlbumName + "»",
             Content = new ScrollViewer { Content = stack, Width = 560, MaxHeight = 680 },
             PrimaryButtonText = rule == null ? "Сделать автоальбомом" : "Сохранить",
             CloseButtonText = "Отмена",

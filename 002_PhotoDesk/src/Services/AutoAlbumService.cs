@@ -174,7 +174,7 @@ public static class AutoAlbumService
                         if (!demo && client is not null)
                             await client.AddToAlbumAsync(rule.AlbumId, chunk);
                         await Task.Run(() => db.ApplyLocally(
-                            new LibraryOp("album-add", chunk, AlbumId: rule.AlbumId)));
+                            new LibraryOp("album-add", chunk, Value: rule.AlbumId)));
                         // One timestamp is shared by the whole chunk, so its ids leave the recent
                         // set together one day later.
                         var at = DateTime.UtcNow;

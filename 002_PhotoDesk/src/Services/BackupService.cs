@@ -356,6 +356,6 @@ public sealed record BackupSummary(
     long Bytes,
     int DeletedOnServer,
     long? FreeSpace,
-    List<(string, long)> Dumps,
+    List<(string Name, long Bytes)> Dumps,
     List<BackupRun> Runs,
     List<BackupFile>? Deleted);

@@ -25,7 +25,7 @@ public static class CardService
     public static async Task<List<CardFace>> PickFacesAsync(string personId, int count, int shuffleSeed = 0)
     {
         List<LibraryAsset> all = await AppServices.Library.QueryTimelineAsync(TimelineQuery.ForPerson(personId));
-        List<(string Id, DateTime? Taken)> assets = all.Where(a => !a.IsVideo).Select(a => (a.Id, ParseDate(a.LocalDateTime)))
+        List<(string Id, DateTime? Taken)> assets = all.Where(a => !a.IsVideo).Select(a => (a.Id, Taken: ParseDate(a.LocalDateTime)))
             .OrderBy(a => a.Taken ?? DateTime.MaxValue).ToList();
         if (assets.Count == 0)
         {
@@ -91,7 +91,7 @@ public static class CardService
     /// <summary>Вырезает лицо человека из кадра (метаданные Immich, иначе кроп по центру).</summary>
     private static async Task<PixelImage?> CutFaceAsync(string assetId, string personId)
     {
-        byte[]? bytes = await AppServices.Media.GetAsync(assetId, MediaKind.Thumb);
+        byte[]? bytes = await AppServices.Media.GetAsync(assetId, MediaKind.Thumbnail);
         if (bytes is null)
         {
             return null;
@@ -141,7 +141,7 @@ public static class CardService
         {
             // Rows are copied on the assumption that Bgra is tightly packed with a stride of w *
             // 4.
-            Buffer.BlockCopy(image.Bgra, (((top + y) * w) + left) * 4, cut, y * side * 4, side * 4);
+            System.Buffer.BlockCopy(image.Bgra, (((top + y) * w) + left) * 4, cut, y * side * 4, side * 4);
         }
         return PhotoExtractor.Downscale(new PixelImage(cut, side, side, image.Dpi), FaceSize);
     }

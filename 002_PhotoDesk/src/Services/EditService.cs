@@ -40,7 +40,7 @@ public static class EditService
         var state = current with { };
         // A crop that covers the whole photo is stored as no crop, so an otherwise untouched photo
         // counts as empty and its edits are removed.
-        state.Crop = crop is { IsFull: true } ? null : crop;
+        state = state with { Crop = crop is { IsFull: true } ? null : crop };
         await SaveAsync(id, state, width, height);
     }
 
@@ -77,7 +77,7 @@ public static class EditService
         for (var attempt = 0; attempt < PollAttempts; attempt++)
         {
             await Task.Delay(PollInterval);
-            var thumb = await AppServices.Media.RefreshAsync(id, MediaKind.Thumb);
+            var thumb = await AppServices.Media.RefreshAsync(id, MediaKind.Thumbnail);
             // Keep polling while the thumbnail is missing or still hashes the same as before the
             // edit. On the last attempt an unchanged hash is accepted, so the preview is refreshed
             // anyway. With no earlier hash, the first fetched thumbnail ends the wait.
@@ -117,7 +117,7 @@ public static class EditService
 
     private static async Task<string?> ReadCachedHashAsync(string id)
     {
-        var bytes = await AppServices.Media.GetAsync(id, MediaKind.Thumb);
+        var bytes = await AppServices.Media.GetAsync(id, MediaKind.Thumbnail);
         return bytes is null ? null : Hash(bytes);
     }
 

@@ -56,7 +56,7 @@ public static class PeopleService
                     CancellationToken = ct,
                 }, async (id, token) =>
                 {
-                    var similar = await client.GetClosestPeopleAsync(id, token);
+                    var similar = await client.GetClosestPeopleAsync(id, 5, token);
                     // Requests run four at a time, so writes to the shared dictionary must be
                     // locked.
                     lock (closest) closest[id] = similar;

@@ -247,7 +247,7 @@ public static class ScanService
         System.Threading.Tasks.Parallel.For(0, height, y =>
         {
             for (var x = 0; x < width; x++)
-                Buffer.BlockCopy(image.Bgra, (y * step * image.Width + x * step) * 4,
+                System.Buffer.BlockCopy(image.Bgra, (y * step * image.Width + x * step) * 4,
                     result, (y * width + x) * 4, 4);
         });
         return new PixelImage(result, width, height, image.Dpi / step);
@@ -273,7 +273,7 @@ public static class ScanService
         if (pending.Count == 0 || AppServices.Connection.Client is null) return;
 
         var items = await Task.Run(() => AppServices.Upload.Store.Get(
-            UploadState.QueuedToServer, UploadState.SentToServer));
+            UploadState.Done, UploadState.Duplicate));
         var changed = false;
         // Only files the server already knows by an asset id are captioned. The rest wait.
         foreach (var item in items.Where(i => i.AssetId is not null && pending.ContainsKey(i.Path)))

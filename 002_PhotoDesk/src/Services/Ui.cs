@@ -19,10 +19,23 @@ public static class Ui
     /// <summary>Непрозрачность отметки выделения: видна только у выделенной ячейки.</summary>
     public static double SelectionOpacity(bool selected) => selected ? 1 : 0;
 
+    /// <summary>Кисть темы по ключу ресурса.</summary>
+    public static Microsoft.UI.Xaml.Media.Brush Brush(string key) =>
+        (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[key];
+
+    /// <summary>Подсказка в окне: мелкий вторичный текст с переносом.</summary>
+    public static Microsoft.UI.Xaml.Controls.TextBlock Hint(string text) => new()
+    {
+        Text = text,
+        TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap,
+        FontSize = 12,
+        Foreground = Brush("TextFillColorSecondaryBrush"),
+    };
+
     public static string SuggestionGlyph(SuggestionKind kind) => kind switch
     {
-        SuggestionKind.SimilarContent => "\uE77B",     // людей
-        SuggestionKind.SamePlace      => "\uE707",     // место
+        SuggestionKind.Person         => "\uE77B",     // людей
+        SuggestionKind.Place          => "\uE707",     // место
         _                             => "\uE8F1",     // месяц
     };
 }

@@ -94,7 +94,7 @@ public sealed class UploadService
         // ExpandPaths and Enqueue run off the UI thread. Unlike the other Add methods, this one
         // awaits the entire upload run, so the returned count is available only after uploading
         // finishes.
-        var added = await Task.Run(() => Store.Enqueue(UploadEngine.ExpandPaths(list), null, "manual"));
+        var added = await Task.Run(() => Store.Enqueue(UploadEngine.ExpandPaths(list), null, "manual", confirmed: false));
         await RunAsync();
         return added;
     }
@@ -103,7 +103,7 @@ public sealed class UploadService
     public async Task AddScansAsync(IEnumerable<string> files, string albumId)
     {
         var list = files.ToList();
-        await Task.Run(() => Store.Enqueue(list, albumId, "scan", validate: true));
+        await Task.Run(() => Store.Enqueue(list, albumId, "scan", confirmed: true));
         _ = RunAsync();
     }
 
@@ -114,7 +114,7 @@ public sealed class UploadService
         // The source tag depends on dateFromName. Without it the batches are tagged the same as
         // manual input.
         var source = dateFromName ? "finder" : "manual";
-        var n = await Task.Run(() => groups.Sum(g => Store.Enqueue(g.Paths, g.AlbumId, source, validate: true)));
+        var n = await Task.Run(() => groups.Sum(g => Store.Enqueue(g.Paths, g.AlbumId, source, confirmed: true)));
         _ = RunAsync();
         return n;
     }
@@ -160,7 +160,7 @@ public sealed class UploadService
         await Task.Run(() =>
         {
             foreach (var folder in folders.Where(f => Directory.Exists(f.Path)))
-                Store.Enqueue(UploadEngine.ExpandPaths(new[] { folder.Path }), folder.AlbumId, "watch", validate: true);
+                Store.Enqueue(UploadEngine.ExpandPaths(new[] { folder.Path }), folder.AlbumId, "watch", confirmed: true);
         });
         await RunAsync();
     }

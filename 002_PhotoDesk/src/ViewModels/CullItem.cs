@@ -84,7 +84,7 @@ public sealed partial class CullItem : ObservableObject
 		// Once a thumbnail is set, later calls return without fetching again.
 		if (Thumbnail is not null)
 			return;
-		byte[] bytes = await AppServices.Media.GetAsync(Id, MediaKind.Thumb);
+		byte[] bytes = await AppServices.Media.GetAsync(Id, MediaKind.Thumbnail);
 		Thumbnail = await ImageLoader.FromBytesAsync(bytes, 200);
 	}
 }

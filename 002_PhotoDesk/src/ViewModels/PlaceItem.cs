@@ -26,7 +26,7 @@ public sealed partial class PlaceItem : ObservableObject
 	public async void Load()
 	{
 		// Thumb-size media decoded at 320 px, wider than the birthday and cull tiles.
-		byte[]? bytes = await AppServices.Media.GetAsync(Place.CoverAssetId, MediaKind.Thumb);
+		byte[]? bytes = await AppServices.Media.GetAsync(Place.CoverAssetId, MediaKind.Thumbnail);
 		Cover = await ImageLoader.FromBytesAsync(bytes, 320);
 	}
 }

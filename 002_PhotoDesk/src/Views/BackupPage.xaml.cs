@@ -88,7 +88,7 @@ public sealed partial class BackupPage : Page
                         : snap.Phase == BackupPhase.Done ? 1 : 0;
             // Scan and Diff do not know the total yet, so the bar only spins during those phases
             // while running.
-            Bar.IsIndeterminate = running && snap.Phase is BackupPhase.Scan or BackupPhase.Diff;
+            Bar.IsIndeterminate = running && snap.Phase is BackupPhase.Listing or BackupPhase.Planning;
             Bar.ShowPaused = svc.Pause.IsPaused;
 
             if (verifying)
@@ -308,12 +308,12 @@ public sealed partial class BackupPage : Page
 
     private static string PhaseName(BackupPhase phase) => phase switch
     {
-        BackupPhase.Scan => "Получение списка файлов",
-        BackupPhase.Dump => "Дампы базы данных",
-        BackupPhase.Diff => "Сравнение с копией",
-        BackupPhase.Copy => "Копирование файлов",
-        BackupPhase.Prune => "Удалённые на сервере",
-        BackupPhase.Verify => "Проверка целостности",
+        BackupPhase.Listing => "Получение списка файлов",
+        BackupPhase.Database => "Дампы базы данных",
+        BackupPhase.Planning => "Сравнение с копией",
+        BackupPhase.Copying => "Копирование файлов",
+        BackupPhase.Cleanup => "Удалённые на сервере",
+        BackupPhase.Verifying => "Проверка целостности",
         _ => ""
     };
 

@@ -351,7 +351,7 @@ public sealed partial class BirthdaysPage : Page
 
     private static async Task LoadFaceAsync(PersonPicture picture, string personId)
     {
-        var bytes = await AppServices.Media.GetAsync(personId, MediaKind.Face);
+        var bytes = await AppServices.Media.GetAsync(personId, MediaKind.PersonFace);
         // The image is decoded at 96 pixels, larger than the 40-pixel picture, presumably to keep
         // it sharp on high-DPI screens.
         picture.ProfilePicture = await ImageLoader.FromBytesAsync(bytes, 96);

@@ -420,7 +420,7 @@ public sealed partial class DateFixPage : Page, IBackHandler
     {
         var counts = AppServices.Library.Db is { } db
             ? await Task.Run(() => (WithCamera: db.GetPhotoIdsForStampSearch(true).Count, All: db.GetPhotoIdsForStampSearch(false).Count))
-            : (0, 0);
+            : (WithCamera: 0, All: 0);
         // The text says "without camera" but takes the count from GetPhotoIdsForStampSearch(true),
         // the same flag RunAsync receives for that scope.
         ScopeNoCamera.Content = $"Фото без данных камеры — сканы, копии, фото из мессенджеров ({counts.WithCamera:N0}, около {Minutes(counts.WithCamera)})";

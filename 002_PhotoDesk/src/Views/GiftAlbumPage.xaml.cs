@@ -317,7 +317,7 @@ public sealed partial class GiftAlbumPage : Page
         await RunAsync(async ct =>
         {
             ProgressText.Text = "Готовлю фото…";
-            var prepared = await GiftAlbumService.BuildAsync(
+            await GiftAlbumService.BuildAsync(
                 spec, folder, PhotoProgress("Готовлю фото"), ct);
             // The count is read from the built folder's "p" subfolder so the upload progress total
             // matches what BuildAsync actually wrote.

@@ -250,7 +250,7 @@ public sealed partial class HomePage : Page
                 ? cards.Select(c => (c.Year, c.AssetIds)).ToList()
                 : [(card.Year, card.AssetIds)];
 
-            Frame.Navigate(typeof(DeskPage), new DeskArgs(stacks, card.Year, Review: false));
+            Frame.Navigate(typeof(DeskPage), new DeskArgs(stacks, card.Year, ShowPicture: false));
         }
     }
 

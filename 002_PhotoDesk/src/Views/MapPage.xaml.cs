@@ -86,7 +86,7 @@ public sealed partial class MapPage : Page
                 // whole area list starting at its position.
                 int i = _areaIds.IndexOf(openId);
                 Frame.Navigate(typeof(ViewerPage), i < 0
-                    ? new ViewerArgs([openId])
+                    ? new ViewerArgs([openId], 0)
                     : new ViewerArgs(_areaIds, i));
                 break;
         }

@@ -127,6 +127,17 @@ public sealed partial class TimelinePage : Page
         }
     }
 
+    /// <summary>Шапка следит за лентой: загрузка, число кадров, ошибка.</summary>
+    private void Timeline_StateChanged(object sender, Controls.TimelineState state)
+    {
+        Busy.IsActive = state.IsLoading;
+        CountText.Text = Ru.Photos(state.Total);
+        CountPill.Visibility = Ui.Visible(state.Total > 0);
+        CullButton.Visibility = Ui.Visible(state.Total > 0);
+        ErrorBar.Message = state.Error;
+        ErrorBar.IsOpen = state.Error is not null;
+    }
+
     private void Timeline_PhotoInvoked(object sender, ViewerArgs args)
         => Frame.Navigate(typeof(ViewerPage), args);
 

@@ -138,11 +138,11 @@ public sealed partial class UploadPage : Page
             : (p.AwaitingConfirmation > 0 ? "Ждёт подтверждения" : "Готово");
         PhaseText.Text = p.Phase switch
         {
-            UploadPhase.Hashing => "Проверка файлов",
+            UploadPhase.Preparing => "Проверка файлов",
             UploadPhase.Uploading => "Загрузка",
-            UploadPhase.AwaitingConfirmation => "Проверка завершена",
-            UploadPhase.Completed => "Загрузка завершена",
-            UploadPhase.Cancelled => "Остановлено",
+            UploadPhase.WaitingForConfirmation => "Проверка завершена",
+            UploadPhase.Done => "Загрузка завершена",
+            UploadPhase.Stopped => "Остановлено",
             UploadPhase.Failed => "Не удалось",
             _ => "Нет активной загрузки"
         };
@@ -171,18 +171,18 @@ public sealed partial class UploadPage : Page
         RetryButton.Visibility = Ui.Visible(!running && p.Failed > 0);
 
         // The statistics.
-        Bar.IsIndeterminate = running && p.Phase == UploadPhase.Hashing;
+        Bar.IsIndeterminate = running && p.Phase == UploadPhase.Preparing;
         Bar.ShowPaused = service.Pause.IsPaused;
         // The bar runs from 0 to 1. For example, 30 MB sent of 120 MB gives 0.25, and the value is
         // capped at 1 in case more bytes are sent than counted. With nothing counted to send, the
         // bar shows full only after completion.
         var fraction = p.BytesToSend > 0 ? Math.Min(1, (double)p.BytesSent / p.BytesToSend)
-            : p.Phase == UploadPhase.Completed ? 1 : 0;
+            : p.Phase == UploadPhase.Done ? 1 : 0;
         Bar.Value = fraction;
         // During upload this shows uploaded/to-upload. While hashing, before ToUpload is known, it
         // shows hashed/to-prepare instead.
         FilesValue.Text = p.ToUpload > 0 ? $"{p.Uploaded:N0} / {p.ToUpload:N0}"
-            : p.Phase == UploadPhase.Hashing ? $"{p.Hashed:N0} / {p.ToPrepare:N0}" : "—";
+            : p.Phase == UploadPhase.Preparing ? $"{p.Hashed:N0} / {p.ToPrepare:N0}" : "—";
         BytesValue.Text = BackupPage.Size(p.BytesSent);
         BytesLabel.Text = p.BytesToSend > 0 ? "из " + BackupPage.Size(p.BytesToSend) : "отправлено";
         SpeedValue.Text = running && p.Phase == UploadPhase.Uploading ? $"{service.AverageSpeed(3):0.0} МБ/с" : "—";
@@ -211,8 +211,8 @@ public sealed partial class UploadPage : Page
         // Finished rows follow newest first by Id, and finished rows from the "watch" source are
         // left out. Because && binds tighter than "or" inside the pattern, the "watch" test
         // applies to the whole finished-state group. The combined list is then cut to QueueRows.
-        var rows = items.Where(i => i.State is UploadState.Preparing or UploadState.Pending or UploadState.Uploading or UploadState.Failed)
-            .Concat(items.Where(i => i.State is UploadState.Completed or UploadState.Duplicate or UploadState.Unsupported && i.Source != "watch")
+        var rows = items.Where(i => i.State is UploadState.Pending or UploadState.Ready or UploadState.Uploading or UploadState.Failed)
+            .Concat(items.Where(i => i.State is UploadState.Done or UploadState.Duplicate or UploadState.Unsupported && i.Source != "watch")
                 .OrderByDescending(i => i.Id))
             .Take(QueueRows)
             .Select(i => new QueueRow(i))
@@ -229,7 +229,7 @@ public sealed partial class UploadPage : Page
             Folder = Path.GetDirectoryName(item.Path) ?? "";
             Glyph = item.State switch
             {
-                UploadState.Completed => "\uE73E",   // uploaded
+                UploadState.Done => "\uE73E",   // uploaded
                 UploadState.Duplicate => "\uE8C8",   // duplicate
                 UploadState.Failed or UploadState.Unsupported => "\uE783",
                 UploadState.Uploading => "\uE898",   // in-progress
@@ -237,10 +237,10 @@ public sealed partial class UploadPage : Page
             };
             var status = item.State switch
             {
-                UploadState.Preparing => "проверка",
-                UploadState.Pending => item.Confirmed || item.Source != "manual" ? "в очереди" : "ждёт подтверждения",
+                UploadState.Pending => "проверка",
+                UploadState.Ready => item.Confirmed || item.Source != "manual" ? "в очереди" : "ждёт подтверждения",
                 UploadState.Uploading => "загружается",
-                UploadState.Completed => "загружено",
+                UploadState.Done => "загружено",
                 UploadState.Duplicate => "уже в Immich",
                 UploadState.Unsupported => "формат не поддерживается",
                 _ => "ошибка: " + item.Error

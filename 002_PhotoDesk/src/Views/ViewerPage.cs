@@ -773,7 +773,7 @@ public sealed partial class ViewerPage : Page, IBackHandler
 
     /// <summary>Миниатюра лица человека.</summary>
     private static async Task LoadFaceAsync(PersonPicture picture, string personId)
-        => picture.ProfilePicture = await ImageLoader.FromBytesAsync(await AppServices.Media.GetAsync(personId, MediaKind.PersonThumbnail), decodeWidth: 104);
+        => picture.ProfilePicture = await ImageLoader.FromBytesAsync(await AppServices.Media.GetAsync(personId, MediaKind.PersonFace), decodeWidth: 104);
 
     private static string Capitalize(string s) => s.Length == 0 ? s : char.ToUpper(s[0], RuCulture) + s[1..];
 
@@ -790,7 +790,7 @@ public sealed partial class ViewerPage : Page, IBackHandler
         FavoriteIcon.Glyph = makeFavorite ? "\uEB52" : "\uEB51"; // перерисовка сразу, откат при ошибке
         try
         {
-            await AppServices.Library.ApplyAsync(new LibraryOp("favorite", new[] { detail.Id }, Favorite: makeFavorite));
+            await AppServices.Library.ApplyAsync(new LibraryOp("favorite", new[] { detail.Id }, Flag: makeFavorite));
             detail.IsFavorite = makeFavorite;
         }
         catch (Exception)
@@ -1299,7 +1299,7 @@ public sealed partial class ViewerPage : Page, IBackHandler
             // The full-size image comes back already turned by the stored angle, and the returned
             // width and height are those of the turned image. The frame and the "as photo" ratio
             // both rely on these.
-            var shown = await ImageLoader.FromBytesRotatedAsync(await AppServices.Media.GetAsync(id, MediaKind.FullSize), state.Angle);
+            var shown = await ImageLoader.FromBytesRotatedAsync(await AppServices.Media.GetAsync(id, MediaKind.Original), state.Angle);
             if (shown is not (var bitmap, var shownWidth, var shownHeight))
                 throw new InvalidOperationException("не удалось загрузить фото.");
 
@@ -1311,7 +1311,7 @@ public sealed partial class ViewerPage : Page, IBackHandler
             Cropper.SetImage(bitmap, shownWidth, shownHeight);
             // A stored crop is kept in the photo's unrotated coordinates. ToRotated maps it onto
             // the image as shown after the angle, and no crop means the whole frame.
-            Cropper.Selection = (state.Crop ?? NormRect.Full).ToRotated(state.Angle);
+            Cropper.Selection = EditMath.ToRotated(state.Crop ?? NormRect.Full, state.Angle);
 
             // The presets fill the list only on the first opening. Later openings reuse the same
             // items, so the indexes still match AspectPresets.
@@ -1375,7 +1375,7 @@ public sealed partial class ViewerPage : Page, IBackHandler
             // A full-frame selection is sent as null, which removes the crop instead of storing a
             // full rectangle. Any other selection is mapped back from shown coordinates to
             // unrotated ones by the same angle.
-            NormRect? crop = Cropper.Selection.IsFull ? null : Cropper.Selection.FromRotated(state.Angle);
+            NormRect? crop = Cropper.Selection.IsFull ? null : EditMath.FromRotated(Cropper.Selection, state.Angle);
             await EditService.SetCropAsync(id, state, crop, _cropWidth, _cropHeight);
             CloseCrop();
             ShowEditMessage(InfoBarSeverity.Informational, crop is null

@@ -84,7 +84,7 @@ public sealed partial class PeoplePage : Page
         var person = tile.Person;
         var result = await PersonEditor.ShowAsync(XamlRoot, person.Id, person.Name, person.BirthDate, tile.Face);
         if (result is not null)
-            tile.Person = person with { Name = result.Value.Name, BirthDate = result.Value.Birth };
+            tile.Person = person with { Name = result.Value.Name, BirthDate = result.Value.BirthDate };
     }
 
     private async void PeopleGrid_ContainerContentChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
@@ -228,7 +228,7 @@ public sealed partial class PeoplePage : Page
                 {
                     new TextBlock
                     {
-                        Text = $"Все лица «{NameOf(merged)}» ({merged.Photos.Photos()}) перейдут к «{NameOf(keep)}» ({keep.Photos.Photos()}), " +
+                        Text = $"Все лица «{NameOf(merged)}» ({Core.Ru.Photos(merged.Photos)}) перейдут к «{NameOf(keep)}» ({Core.Ru.Photos(keep.Photos)}), " +
                                $"запись «{NameOf(merged)}» удалится. В Immich это не отменяется целиком: " +
                                "разделить обратно можно только вручную, по одному лицу.",
                         TextWrapping = TextWrapping.Wrap,
@@ -291,5 +291,5 @@ public sealed partial class PeoplePage : Page
     }
 
     private static async Task<Microsoft.UI.Xaml.Media.ImageSource?> FaceAsync(string personId) =>
-        await ImageLoader.FromBytesAsync(await AppServices.Media.GetAsync(personId, MediaKind.Face), 192);
+        await ImageLoader.FromBytesAsync(await AppServices.Media.GetAsync(personId, MediaKind.PersonFace), 192);
 }
