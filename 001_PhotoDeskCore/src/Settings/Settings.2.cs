@@ -64,6 +64,9 @@ public sealed class SettingsStore
     public void SetAccessToken(string? token) =>
         Current.ProtectedAccessToken = token is null ? null : Protect(token);
 
+    public void SetApiKey(string? key) =>
+        Current.ProtectedApiKey = string.IsNullOrWhiteSpace(key) ? null : Protect(key.Trim());
+
     public string? GetGiftAlbumKey() => Unprotect(Current.ProtectedGiftAlbumKey);
 
     /// <summary>
