@@ -9,7 +9,7 @@ namespace PhotoDesk.Services;
 // x:Bind и оформление выделенной ячейки нужны и галерее, и просмотру фото.
 public static class Ui
 {
-    public static Visibility Visible(bool value) => value ? Visibility.Visible : Visibility.Collapsed;
+    public static Visibility Visible(this bool value) => value ? Visibility.Visible : Visibility.Collapsed;
     public static Visibility Collapsed(bool value) => value ? Visibility.Collapsed : Visibility.Visible;
 
     // Выделенная ячейка получает окантовку в 3 px.

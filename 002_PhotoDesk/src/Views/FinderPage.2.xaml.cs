@@ -116,8 +116,8 @@ namespace PhotoDesk.Views
             UpdateStartButton();
         }
 
-        void Start_Click(object sender, RoutedEventArgs e) => _ = RunAsync(FinderMode.New);
-        void Full_Click(object sender, RoutedEventArgs e) => _ = RunAsync(FinderMode.FullRescan);
+        void Start_Click(object sender, RoutedEventArgs e) => _ = RunAsync(FinderMode.Changed);
+        void Full_Click(object sender, RoutedEventArgs e) => _ = RunAsync(FinderMode.Full);
 
         async Task RunAsync(FinderMode mode)
         {
@@ -152,7 +152,7 @@ namespace PhotoDesk.Views
                 // With no client, size-matching files cannot be checked against the server. The
                 // message begins with a space because it is appended to the final status line
                 // rather than replacing it.
-                if (client is null && Store.Load(roots).Any(f => f.Status == FoundStatus.ServerNotChecked))
+                if (client is null && Store.Load(roots).Any(f => f.Status == FoundStatus.Unchecked))
                     message = " Сервер Immich недоступен — файлы того же размера, что и фото в библиотеке, сверятся при следующем поиске.";
             }
             catch (OperationCanceledException)
@@ -197,7 +197,7 @@ namespace PhotoDesk.Views
             if (!any) return;
 
             _rescoring = true;
-            try { await RescoreAsync(false); ShowResults(incremental: true); }
+            try { await RescoreAsync(false); ShowResults(live: true); }
             finally { _rescoring = false; }
         }
 
@@ -253,8 +253,8 @@ namespace PhotoDesk.Views
             // the bar stays indeterminate.
             if (p.Listing || p.Probed < p.Candidates)
             {
-                // Cloud-only entries are not counted as found photos here.
-                var shown = _all.Count(f => f.Kind != FoundKind.Cloud);
+                // Junk is not counted as found photos here, as in the header totals.
+                var shown = _all.Count(f => f.Kind != FoundKind.Junk);
                 text = $"Найдено {Ru.Photos(shown)} · просмотрено папок: {p.Folders.ToString("N0", ru)}, файлов: {p.Files.ToString("N0", ru)}"
                     + (p.SkippedFolders > 0 ? $" (без изменений: {p.SkippedFolders.ToString("N0", ru)})" : "")
                     + (p.ToCheck > 0 ? $" · сверено с библиотекой {p.Checked.ToString("N0", ru)} из {p.ToCheck.ToString("N0", ru)}" : "");
@@ -339,10 +339,10 @@ namespace PhotoDesk.Views
                : PersonalScore.Lane(AssessmentOf(f).Score, _strictness);
 
         /// <summary>
-        /// Cloud-only and excluded entries can never be selected, and IsMarked relies on this as
+        /// Junk and photos already in the library can never be selected, as on the tiles; IsMarked relies on this as
         /// well.
         /// </summary>
-        static bool Selectable(FoundPhoto f) => f.Kind != FoundKind.Cloud && f.Status != FoundStatus.Excluded;
+        static bool Selectable(FoundPhoto f) => f.Kind != FoundKind.Junk && f.Status != FoundStatus.InLibrary;
 
         bool IsMarked(FoundPhoto f) => Selectable(f) && _decisions.TryGetValue(f.Path, out var kept) && kept;
 
@@ -352,7 +352,7 @@ namespace PhotoDesk.Views
         static string LaneName(FinderLane? lane) => lane switch
         {
             FinderLane.Personal => "Личные",
-            FinderLane.Doubtful => "Под вопросом",
+            FinderLane.Question => "Под вопросом",
             FinderLane.Spam => "Скорее спам",
             _ => "Все"
         };

@@ -20,7 +20,7 @@ public sealed partial class FinderPage : Page
     private void RefreshCounts(List<FoundPhoto> byStatusAndKind)
     {
         LanePanel.Children.Clear();
-        foreach (var lane in new FinderLane?[] { FinderLane.Maybe, FinderLane.Sort, FinderLane.Junk, null })
+        foreach (var lane in new FinderLane?[] { FinderLane.Personal, FinderLane.Question, FinderLane.Spam, null })
         {
             // The null lane is the "All" chip and counts every photo passed in.
             int n = byStatusAndKind.Count(f => lane == null || LaneOf(f) == lane);
@@ -36,9 +36,9 @@ public sealed partial class FinderPage : Page
             LanePanel.Children.Add(b);
         }
 
-        // Counts only photos still awaiting a decision in the Sort lane, so the button shows how
+        // Counts only photos still awaiting a decision in the Question lane, so the button shows how
         // much is left to sort.
-        int sortCount = byStatusAndKind.Count(f => Selectable(f) && !_decisions.ContainsKey(f.Path) && LaneOf(f) == FinderLane.Sort);
+        int sortCount = byStatusAndKind.Count(f => Selectable(f) && !_decisions.ContainsKey(f.Path) && LaneOf(f) == FinderLane.Question);
         TriageText.Text = sortCount > 0 ? $"Разобрать · {sortCount.ToString("N0", Lang.Culture)}" : "Разобрать";
 
         // Counts marks across all found photos, not just the filtered ones, so the upload button
@@ -74,16 +74,16 @@ public sealed partial class FinderPage : Page
         FoundKind.Messenger => short_ ? "мессенджер" : "Из мессенджеров",
         FoundKind.Screenshot => short_ ? "скриншот" : "Скриншоты",
         FoundKind.Scan => short_ ? "скан" : "Сканы",
-        FoundKind.OtherImage => short_ ? "картинка" : "Другие картинки",
+        FoundKind.Picture => short_ ? "картинка" : "Другие картинки",
         _ => short_ ? "мусор" : "Значки и мусор",
     };
 
     /// <summary>Название статуса для чипа отбора (null — «Все»).</summary>
     private static string StatusName(FoundStatus? status) => status switch
     {
-        FoundStatus.NotInLibrary => "Нет в библиотеке",
-        FoundStatus.AlreadyInLibrary => "Уже в библиотеке",
-        FoundStatus.Unverified => "Не проверены",
+        FoundStatus.New => "Нет в библиотеке",
+        FoundStatus.InLibrary => "Уже в библиотеке",
+        FoundStatus.Unchecked => "Не проверены",
         FoundStatus.Checking => "Ещё не сверены",
         _ => "Все",
     };
@@ -93,10 +93,10 @@ public sealed partial class FinderPage : Page
     {
         // Header totals count everything found except junk and ignore the status, kind and lane
         // filters; junk is reported separately as the difference from _all.
-        var memberTotal = _all.Where(f => f.Kind != FoundKind.JunkOrUi).ToList();
-        int notInLib = memberTotal.Count(f => f.Status == FoundStatus.NotInLibrary);
-        int inLib = memberTotal.Count(f => f.Status == FoundStatus.AlreadyInLibrary);
-        int unverified = memberTotal.Count(f => f.Status is FoundStatus.Unverified or FoundStatus.Checking);
+        var memberTotal = _all.Where(f => f.Kind != FoundKind.Junk).ToList();
+        int notInLib = memberTotal.Count(f => f.Status == FoundStatus.New);
+        int inLib = memberTotal.Count(f => f.Status == FoundStatus.InLibrary);
+        int unverified = memberTotal.Count(f => f.Status is FoundStatus.Unchecked or FoundStatus.Checking);
         int junk = _all.Count - memberTotal.Count;
 
         // With nothing found the filters and grid are hidden; the status text is only written when
@@ -109,17 +109,17 @@ public sealed partial class FinderPage : Page
             return;
         }
 
-        int phone = memberTotal.Count(f => f.Status == FoundStatus.NotInLibrary && f.Kind == FoundKind.Camera);
+        int phone = memberTotal.Count(f => f.Status == FoundStatus.New && f.Kind == FoundKind.Camera);
         if (_cts is null) StatusText.Text = $"Найдено {Ru.Photos(memberTotal.Count)}: нет в библиотеке — {notInLib.ToString("N0", Lang.Culture)}{(phone > 0 ? $" (с камеры и телефона — {phone.ToString("N0", Lang.Culture)})" : "")}, уже есть — {inLib.ToString("N0", Lang.Culture)}{(unverified > 0 ? $", не проверено — {unverified.ToString("N0", Lang.Culture)}" : "")}{(junk > 0 ? $". Значков и прочего мусора: {junk.ToString("N0", Lang.Culture)}." : ".")}{(_searchedAt is { } u ? $" Поиск от {u.ToLocalTime().ToString("d MMMM, HH:mm", CultureInfo.GetCultureInfo("ru-RU"))}." : "")}";
         if (_cts is null) CurrentText.Text = "";
 
         // — Панель: отбор по статусу (Нет в библиотеке / Уже в библиотеке / Ещё не сверены / Не проверены / Все).
         var byKind = _all.Where(f => _kinds.Contains(f.Kind)).ToList();
         StatusPanel.Children.Clear();
-        foreach (var status in new FoundStatus?[] { FoundStatus.NotInLibrary, FoundStatus.AlreadyInLibrary, FoundStatus.Checking, FoundStatus.Unverified, null })
+        foreach (var status in new FoundStatus?[] { FoundStatus.New, FoundStatus.InLibrary, FoundStatus.Checking, FoundStatus.Unchecked, null })
         {
             int n = byKind.Count(f => status == null || f.Status == status);
-            bool pastUnverified = status is FoundStatus.Checking or FoundStatus.Unverified;
+            bool pastUnverified = status is FoundStatus.Checking or FoundStatus.Unchecked;
             // The Checking and Unverified chips are hidden when empty, unless one of them is the
             // current filter, so the user can still see and leave the active choice.
             if (pastUnverified && n == 0 && _status != status) continue;
@@ -147,7 +147,7 @@ public sealed partial class FinderPage : Page
                 IsChecked = _kinds.Contains(kind),
                 CornerRadius = new CornerRadius(14),
             };
-            if (kind == FoundKind.JunkOrUi)
+            if (kind == FoundKind.Junk)
                 ToolTipService.SetToolTip(b, "Мелкие картинки, значки, миниатюры из кэшей, стикеры, картинки программ и игр");
             // Toggles membership: Remove returns false when the kind is absent, and then it is
             // added.

@@ -161,9 +161,9 @@ public sealed partial class FinderPage : Page
     // ── Быстрый разбор ─────────────────────────────────────────────
     private void Triage_Click(object sender, RoutedEventArgs e)
     {
-        // The triage list is a snapshot of undecided "Maybe" photos, highest score first.
+        // The triage list is a snapshot of undecided "Question" photos, highest score first.
         // Decisions made later do not shrink it; they are looked up in _decisions.
-        _triage = ByStatusAndKind().Where(f => Selectable(f) && !_decisions.ContainsKey(f.Path) && LaneOf(f) == FinderLane.Maybe)
+        _triage = ByStatusAndKind().Where(f => Selectable(f) && !_decisions.ContainsKey(f.Path) && LaneOf(f) == FinderLane.Question)
             .OrderByDescending(f => AssessmentOf(f).Score).ToList();
         if (_triage.Count == 0) { StatusText.Text = "В «Под вопросом» нечего разбирать: всё уже решено."; return; }
         _triageUndo.Clear();

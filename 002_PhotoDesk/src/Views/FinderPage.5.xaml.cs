@@ -22,7 +22,7 @@ namespace PhotoDesk.Views;
 public sealed partial class FinderPage : Page
 {
     // --- загрузка превью файла по пути ---
-    private async Task<ImageSource?> LoadPreviewAsync(string path, int width)
+    private static async Task<ImageSource?> LoadPictureAsync(string path, int width)
     {
         // 1) Пробуем загрузить изображение напрямую из файла
         try

@@ -42,7 +42,7 @@ public sealed class FinderPhotoTile(FoundPhoto photo, PersonalAssessment assessm
     public bool ThumbRequested { get; set; }
 
     /// <summary>Мусор и то, что уже есть в библиотеке, выбрать нельзя.</summary>
-    public bool Selectable => Photo.Kind != FoundKind.Trash && Photo.Status != FoundStatus.Have;
+    public bool Selectable => Photo.Kind != FoundKind.Junk && Photo.Status != FoundStatus.InLibrary;
     public bool IsSelected
     {
         get => _selected;
@@ -77,10 +77,10 @@ public sealed class FinderPhotoTile(FoundPhoto photo, PersonalAssessment assessm
     /// The trash kind is checked before the status, so a trash photo is labelled as trash whatever
     /// its library status; any status not listed falls to "not in library".
     /// </summary>
-    public string Badge => Photo.Kind == FoundKind.Trash ? "мусор"
-        : Photo.Status switch { FoundStatus.Have => "уже есть", FoundStatus.Unchecked => "не проверено", FoundStatus.Checking => "сверяется…", _ => "нет в библиотеке" };
-    public Brush BadgeBrush => Photo.Kind == FoundKind.Trash ? new SolidColorBrush(Color.FromArgb(0x99, 0, 0, 0))
-        : Photo.Status switch { FoundStatus.Have => (Brush)Application.Current.Resources["SystemFillColorSuccessBrush"], FoundStatus.Unchecked or FoundStatus.Checking => (Brush)Application.Current.Resources["SystemFillColorCautionBrush"], _ => (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"] };
+    public string Badge => Photo.Kind == FoundKind.Junk ? "мусор"
+        : Photo.Status switch { FoundStatus.InLibrary => "уже есть", FoundStatus.Unchecked => "не проверено", FoundStatus.Checking => "сверяется…", _ => "нет в библиотеке" };
+    public Brush BadgeBrush => Photo.Kind == FoundKind.Junk ? new SolidColorBrush(Color.FromArgb(0x99, 0, 0, 0))
+        : Photo.Status switch { FoundStatus.InLibrary => (Brush)Application.Current.Resources["SystemFillColorSuccessBrush"], FoundStatus.Unchecked or FoundStatus.Checking => (Brush)Application.Current.Resources["SystemFillColorCautionBrush"], _ => (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"] };
 
     /// <summary>Строка под именем: размер кадра, объём файла и вид находки.</summary>
     public string Line1 => string.Join(" · ", new[]

@@ -28,8 +28,8 @@ namespace PhotoDesk.Views;
 
 public sealed partial class FinderPage : Page
 {
-    private static readonly FinderStore Store = new();
-    private readonly HashSet<FoundKind> _kinds = [FoundKind.In, FoundKind.More, FoundKind.Less, FoundKind.Without, FoundKind.NoFaces];
+    private static readonly FinderStore Store = new(Path.Combine(SettingsStore.DataDir, "finder.db"));
+    private readonly HashSet<FoundKind> _kinds = [FoundKind.Camera, FoundKind.Messenger, FoundKind.Screenshot, FoundKind.Scan, FoundKind.Picture];
     private List<FoundPhoto> _all = [];
     private readonly Dictionary<string, int> _index = new(StringComparer.OrdinalIgnoreCase); // путь → место в _all
     private readonly ConcurrentQueue<IReadOnlyList<FoundPhoto>> _incoming = new(); // то, что принёс поиск, пока UI занят другим
@@ -40,14 +40,14 @@ public sealed partial class FinderPage : Page
     private List<string> _runRoots = [];           // каталоги, которые сейчас идут
     private DateTime _runStarted;                  // только папки, обработанные ПОСЛЕ этого момента, — «готово»
     private string _folder = "";
-    private FoundStatus? _status = FoundStatus.Family;
+    private FoundStatus? _status = FoundStatus.New;
     private Dictionary<string, PersonalAssessment> _assessments = new(StringComparer.OrdinalIgnoreCase);   // путь → оценка
     private Dictionary<string, bool> _decisions = new(StringComparer.OrdinalIgnoreCase);   // путь → явное решение: true = личное, false = спам
     private int _ticks;
     private bool _rescoring;
     private bool _opened;
     private int _strictness = 60;
-    private FinderLane? _lane = FinderLane.Date;
+    private FinderLane? _lane = null;
     private CancellationTokenSource? _cts;
     private PauseGate? _pause;
     private FinderProgress? _progress;
@@ -57,7 +57,7 @@ public sealed partial class FinderPage : Page
 
     [DllImport("user32.dll")] private static extern uint GetDoubleClickTime();
     private List<FoundPhoto> _triage = [];
-    private readonly Stack<(int Index, string State)> _triageUndo = new();
+    private readonly Stack<(int Index, string Path)> _triageUndo = new();
     private int _triageIndex;
     private int _triageVersion;
 
@@ -107,6 +107,40 @@ public sealed partial class FinderPage : Page
     }
 
     private static AppSettings Settings => AppServices.Settings.Current;
+
+    /// <summary>Порядок чипов вида находки.</summary>
+    private static readonly FoundKind[] Kinds = Enum.GetValues<FoundKind>();
+    /// <summary>Сколько превью декодируется одновременно.</summary>
+    private static readonly SemaphoreSlim ThumbGate = new(4);
+    /// <summary>Папки, имя которых ничего не говорит об альбоме.</summary>
+    private static readonly HashSet<string> NoAlbumFolders = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "DCIM", "Camera", "Pictures", "Photos", "Images", "Downloads", "Desktop", "Documents", "Screenshots",
+        "WhatsApp Images", "Telegram", "Telegram Desktop", "Viber", "Изображения", "Загрузки", "Рабочий стол",
+        "Документы", "Фото", "Фотографии", "Новая папка",
+    };
+    /// <summary>Безликие имена: номера, «100CANON», «New folder (2)», «Новая папка 3».</summary>
+    private static readonly System.Text.RegularExpressions.Regex NoAlbumName = new(
+        @"^(\d+|\d{3}[A-Z_]{5}|New folder.*|Новая папка.*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    private static void Trace(Exception ex, string what) => App.Log($"Поиск фото, {what}: {ex.Message}");
+
+    /// <summary>Год снимка: дата съёмки, иначе дата из имени файла, иначе дата файла.</summary>
+    private static int YearOf(FoundPhoto f, DateTime now)
+        => f.Taken?.Year ?? Core.Library.FileNameDates.Parse(f.Name, now)?.Date.Year ?? f.Modified.ToLocalTime().Year;
+
+    /// <summary>Дата возьмётся из имени файла: в самом файле её нет, а имя её содержит.</summary>
+    private static bool DateFromName(FoundPhoto f, DateTime now)
+        => f.Taken is null && Core.Library.FileNameDates.Parse(f.Name, now) is not null;
+
+    /// <summary>Id своего альбома с этим именем; если такого нет — создаёт и запоминает.</summary>
+    private static async Task<string> EnsureAlbumAsync(Core.Immich.ImmichClient client, Dictionary<string, string> albums, string name)
+    {
+        if (albums.TryGetValue(name, out var id)) return id;
+        var album = await client.CreateAlbumAsync(name, []);
+        albums[name] = album.Id;
+        return album.Id;
+    }
     private static void SaveSettings()
     {
         if (!Core.Demo.DemoMode.IsOn) AppServices.Settings.Save();   // в демо-режиме настройки не сохраняются
