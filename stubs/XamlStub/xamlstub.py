@@ -109,16 +109,21 @@ def generate(path, event_names):
 def main():
     outdir, dlls, srcdir, *xamls = sys.argv[1:]
     os.makedirs(outdir, exist_ok=True)
-    for old in os.listdir(outdir):
-        if old.endswith('.g.cs'):
-            os.remove(os.path.join(outdir, old))
     event_names = events(dlls, srcdir)
+    written = set()
     for path in xamls:
         result = generate(path, event_names)
         if result:
             cls, code = result
-            with open(os.path.join(outdir, cls + '.g.cs'), 'w', encoding='utf-8') as f:
-                f.write(code)
+            target = os.path.join(outdir, cls + '.g.cs')
+            written.add(target)
+            # an unchanged file keeps its time stamp, so an unchanged project is not compiled again
+            if not os.path.exists(target) or open(target, encoding='utf-8').read() != code:
+                with open(target, 'w', encoding='utf-8') as f:
+                    f.write(code)
+    for old in os.listdir(outdir):
+        if old.endswith('.g.cs') and os.path.join(outdir, old) not in written:
+            os.remove(os.path.join(outdir, old))
 
 
 if __name__ == '__main__':
