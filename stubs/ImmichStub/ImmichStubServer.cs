@@ -21,6 +21,8 @@ public sealed class ImmichStubOptions
     public string? ApiKey { get; set; }
     /// <summary>Upload location and dump folder; a new temporary folder (removed on dispose) when empty.</summary>
     public string? DataDir { get; set; }
+    /// <summary>Sync request types this server has replaced, old → new: a stream asking for an old one is refused.</summary>
+    public Dictionary<string, string> DeprecatedSyncTypes { get; set; } = [];
 }
 
 public sealed class ImmichStubServer : IAsyncDisposable
@@ -159,7 +161,14 @@ public sealed class ImmichStubServer : IAsyncDisposable
         app.MapPost("/api/sync/stream", async (HttpContext c) =>
         {
             var b = await Body(c);
-            var lines = s.SyncLines(Session(c), [.. Strings(b, "types")], True(b, "reset"));
+            var types = Strings(b, "types");
+            if (types.FirstOrDefault(s.DeprecatedSyncTypes.ContainsKey) is { } old)
+            {
+                await Results.BadRequest(new { message = $"SyncRequestType.{old} is deprecated, use SyncRequestType.{s.DeprecatedSyncTypes[old]}" }).ExecuteAsync(c);
+                return;
+            }
+            // A replacing type serves the changes of the type it replaces.
+            var lines = s.SyncLines(Session(c), [.. types.Select(t => s.DeprecatedSyncTypes.FirstOrDefault(d => d.Value == t).Key ?? t)], True(b, "reset"));
             c.Response.ContentType = "application/x-ndjson";
             foreach (var line in lines) await c.Response.WriteAsync(line + "\n");
         });

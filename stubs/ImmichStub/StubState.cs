@@ -140,9 +140,12 @@ public sealed class StubState
     private readonly StubUser _configured;
     private long _dumpedSeq = -1;
 
+    public Dictionary<string, string> DeprecatedSyncTypes { get; }
+
     public StubState(ImmichStubOptions o, string dataDir)
     {
         DataDir = dataDir;
+        DeprecatedSyncTypes = o.DeprecatedSyncTypes;
         _configured = new StubUser { Id = o.UserId, Email = o.Email, Password = o.Password, Name = o.Name };
         D.Users.Add(_configured);
         if (!string.IsNullOrEmpty(o.ApiKey)) ApiKeySession = new StubSession { Token = o.ApiKey, UserId = o.UserId };
