@@ -329,6 +329,11 @@ public sealed class LibraryDbTests : IDisposable
         Assert.Equal(("f1", new DateTime(2024, 6, 1, 9, 0, 0), new DateTime(2019, 5, 1, 10, 15, 0), true),
             (fix.Id, fix.Current, fix.Proposed, fix.Doubt is null));
         Assert.Equal(["f1", "f2"], _db.GetFileNamesAndDates(["f1", "f2", "f3", "f4"]).Keys.Order());
+
+        // Applying the fix writes the wall-clock time, so the job no longer proposes it.
+        _db.SetDateTaken("f1", new DateTimeOffset(fix.Proposed, TimeSpan.FromHours(3)));
+        Assert.Equal(fix.Proposed, _db.GetFileNamesAndDates(["f1"])["f1"].Date);
+        Assert.Empty(FileNameDates.FindFixes(_db.GetFileNamesAndDates(), new DateTime(2025, 1, 1)));
     }
 
     [Theory]

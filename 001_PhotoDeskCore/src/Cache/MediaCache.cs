@@ -157,8 +157,10 @@ public sealed class MediaCache
         // The first caller for a key starts the download and later callers await the same task;
         // the entry is removed when the download finishes, so a failure is retried on the next
         // request.
-        return await _inflight.GetOrAdd(key, _ =>
-            Task.Run(() => DownloadAsync(key, id, kind, path))).ConfigureAwait(false);
+        var download = _inflight.GetOrAdd(key, _ => Task.Run(() => DownloadAsync(key, id, kind, path)));
+        // A download that finishes before GetOrAdd stores it is removed here, not left to answer every later request.
+        try { return await download.ConfigureAwait(false); }
+        finally { _inflight.TryRemove(KeyValuePair.Create(key, download)); }
     }
 
     /// <summary>Начать скачивание заранее, не дожидаясь ответа.</summary>
