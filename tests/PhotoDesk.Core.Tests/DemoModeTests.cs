@@ -50,7 +50,7 @@ public sealed class DemoModeTests : IDisposable
     [Fact]
     public async Task Simulated_upload_waits_while_paused_and_stops_on_cancel()
     {
-        _store.Enqueue([NewFile("a.jpg", 10), NewFile("b.jpg", 10)], null, UploadStore.SourceManual, confirmed: true);
+        _store.Enqueue([NewFile("a.jpg", 2 << 20), NewFile("b.jpg", 2 << 20)], null, UploadStore.SourceManual, confirmed: true);
         var progress = new UploadProgress();
         var pause = new PauseGate();
         using var cts = new CancellationTokenSource();

@@ -107,7 +107,7 @@ public sealed class LibraryDbTests : IDisposable
     {
         Asset("x", "2024-01-01");
         Asset("y", "2024-01-02");
-        var ops = new[] { new LibraryOp(LibraryOp.Favorite, ["x", "y"], Flag: true), new LibraryOp(LibraryOp.Trash, ["y"]) };
+        var ops = new[] { new LibraryOp(LibraryOp.Favorite, ["x", "y"], Flag: true), new LibraryOp(LibraryOp.Trash, ["y"]), new LibraryOp(LibraryOp.Rating, ["x"], Value: "3") };
         foreach (var op in ops)
         {
             _db.ApplyLocally(op);
@@ -117,9 +117,9 @@ public sealed class LibraryDbTests : IDisposable
         Assert.Equal("x", Ids(_db.QueryTimeline(TimelineQuery.Favorites)));
         Assert.Equal("y", Ids(_db.QueryTimeline(TimelineQuery.Trash)));
         var pending = _db.GetPending();
-        Assert.Equal(["favorite x,y True", "trash y "], pending.Select(p => $"{p.Op.Kind} {string.Join(",", p.Op.Ids)} {p.Op.Flag}"));
-        _db.RemovePending(pending[0].Id);
-        Assert.Equal("trash", Assert.Single(_db.GetPending()).Op.Kind);
+        Assert.Equal(["favorite x,y True ", "trash y  ", "rating x  3"], pending.Select(p => $"{p.Op.Kind} {string.Join(",", p.Op.Ids)} {p.Op.Flag} {p.Op.RatingValue}"));
+        _db.RemovePending(pending[1].Id);
+        Assert.Equal(["favorite", "rating"], _db.GetPending().Select(p => p.Op.Kind));
     }
 
     [Fact]
@@ -299,6 +299,7 @@ public sealed class LibraryDbTests : IDisposable
         Asset("d1", "2023-07-14T18:05:09.000Z", fav: true, name: "IMG_1.jpg", stack: "s");
         Exif("d1", """{"fileSizeInByte":123456,"make":"Canon ","model":"EOS R6","latitude":55.7,"rating":4,"description":"Дача"}""");
         Album("al", "A", Me, "d1");
+        Album("al2", "B", Me, "d1");
         Person("p", "Анна", null, false, "d1");
         Asset("d2", null, video: true, w: 0, h: 0);
         Exif("d2", """{"make":"Canon"}""");
@@ -309,7 +310,7 @@ public sealed class LibraryDbTests : IDisposable
         Assert.Equal(
             [
                 new DupPhoto("d1", "IMG_1.jpg", new DateTime(2023, 7, 14, 18, 5, 9), 4000, 3000, false, 123456, "Canon EOS R6",
-                    true, true, 4, "Дача", 1, 1, "s"),
+                    true, true, 4, "Дача", 2, 1, "s"),
                 new DupPhoto("d2", "", DateTime.MinValue, 0, 0, true, 0, "Canon", false, false, null, "", 0, 0, null),
             ],
             list);
