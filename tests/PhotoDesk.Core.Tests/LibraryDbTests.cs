@@ -333,7 +333,7 @@ public sealed class LibraryDbTests : IDisposable
 
         // Applying the fix writes the wall-clock time, so the job no longer proposes it.
         _db.SetDateTaken("f1", new DateTimeOffset(fix.Proposed, TimeSpan.FromHours(3)));
-        Assert.Equal(fix.Proposed, _db.GetFileNamesAndDates(["f1"])["f1"].Date);
+        Assert.Equal(fix.Proposed, _db.GetFileNamesAndDates(["f1"])["f1"].DateTaken);
         Assert.Empty(FileNameDates.FindFixes(_db.GetFileNamesAndDates(), new DateTime(2025, 1, 1)));
     }
 
