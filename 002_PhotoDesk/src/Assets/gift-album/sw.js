@@ -2,7 +2,7 @@
 // большие фото — по мере просмотра. Имя файла — как в index.html (GiftAlbumSite.FileName).
 // У каждого альбома на сайте своя папка, поэтому и кэш свой — по адресу папки.
 const CACHE = 'gift-album:' + self.registration.scope;
-const file = n => String(n).padStart(3, '0') + '.jpg';
+const file = n => n + '.jpg';
 
 self.addEventListener('install', event => {
   event.waitUntil((async () => {
