@@ -22,7 +22,8 @@ public static class DemoMode
     /// <summary>Владелец демо-архива.</summary>
     public static UserDto User { get; } = new() { Id = "d0e1a2b3-0000-4000-8000-000000000001", Name = "Демо", Email = "demo@photodesk.local" };
 
-    public static ServerVersionDto ServerVersion { get; } = new() { Major = 1, Minor = 0, Patch = 0 };
+    /// <summary>Версия, на которой сделаны демо-дампы базы (v3.3.1 в их именах): с ней их сверяет мастер восстановления.</summary>
+    public static ServerVersionDto ServerVersion { get; } = new() { Major = 3, Minor = 3, Patch = 1 };
 
     /// <summary>Проходит очередь <paramref name="store"/> так же, как настоящая загрузка, но без сервера.</summary>
     public static async Task SimulateUploadAsync(UploadStore store, UploadProgress progress, PauseGate pause, CancellationToken ct)

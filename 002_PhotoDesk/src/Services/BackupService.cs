@@ -342,7 +342,7 @@ public sealed class BackupService
         var day = DateTime.Today;
         var runs = Enumerable.Range(1, 6).Select(i => new BackupRun(
             100 - i, day.AddDays(-i).AddHours(20), day.AddDays(-i).AddHours(20).AddMinutes(4 + i % 3),
-            "done", 14000 + i * 40, 30 + i * 7, i % 2, 13900, 0, (40 + i * 13) * 1024L * 1024L,
+            "ok", 14000 + i * 40, 30 + i * 7, i % 2, 13900, 0, (40 + i * 13) * 1024L * 1024L,
             i % 3 == 0 ? 2 : 0, null)).ToList();
         var dumps = Enumerable.Range(0, 14).Select(i =>
             ($"immich-db-backup-{day.AddDays(-i):yyyyMMdd}T020000-v3.3.1-pg14.18.sql.gz", 48L * 1024 * 1024 + i * 90000)).ToList();
