@@ -255,9 +255,11 @@ public sealed class CoreLogicTests : IDisposable
     }
 
     [Fact]
-    public void AlbumDate_GivesTheDayInWords_OrNothingForAnUnreadableDate()
+    public void AlbumDate_GivesSeasonAndYear_OrNothingForAnUnreadableDate()
     {
-        Assert.Equal("12 марта 2021", AlbumDate.Of("2021-03-12T14:05:00.000Z"));
+        // As the gift-album page promises: «лето 1987»; December is that year's winter.
+        Assert.Equal("весна 2021", AlbumDate.Of("2021-03-12T14:05:00.000Z"));
+        Assert.Equal("зима 1987", AlbumDate.Of("1987-12-31T23:00:00"));
         Assert.Equal("", AlbumDate.Of("2021-13"));
     }
 }

@@ -232,6 +232,10 @@ public static class AutoAlbumDialog
         };
         fromDate.DateChanged += (_, _) => Preview();
 
+        // Люди — из локальной библиотеки, как в полосе автоальбома на странице альбома.
+        people = await AppServices.Library.GetPeopleSummaryAsync(2000);
+        Fill();
+
         // Restores the saved any-or-all choice; with no rule, neither button starts checked, and
         // BuildQuery then reads that as "any".
         if (rule != null && (rule.RequireAll ? all : any).IsChecked != null)

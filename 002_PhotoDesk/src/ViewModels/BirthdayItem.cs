@@ -44,9 +44,8 @@ public sealed partial class BirthdayItem : ObservableObject
 	/// <summary>Байты Immich (сеть в своём потоке) → декодер из памяти у UI.</summary>
 	public async void Load()
 	{
-		// The person id is passed as the media key, so the preview is of the person, not of any
-		// single asset.
-		byte[]? bytes = await AppServices.Media.GetAsync(PersonId, MediaKind.Preview);
+		// The person id is the media key, so the person's face is asked for, not an asset preview.
+		byte[]? bytes = await AppServices.Media.GetAsync(PersonId, MediaKind.PersonFace);
 		Photo = await ImageLoader.FromBytesAsync(bytes, 96);
 	}
 }
