@@ -106,6 +106,22 @@ public sealed partial class SettingsPage : Page
         }
     }
 
+    /// <summary>Выход: сеанс закрывается и на сервере, токен и ключ забываются.</summary>
+    private async void SignOut_Click(object sender, RoutedEventArgs e)
+    {
+        var store = AppServices.Settings;
+        // Без связи с сервером сеанс там не закрыть, но здесь он забывается всё равно.
+        try { if (AppServices.Connection.Client is { } client) await client.LogoutAsync(default); }
+        catch (Exception ex) { App.Log("Выход: " + ex.Message); }
+        store.SetAccessToken(null);
+        store.SetApiKey(null);
+        store.Save();
+        AppServices.Connection.Disconnect();
+        var message = await App.Window.ConnectAsync();   // без учётных данных: только обновит строку состояния
+        Show(ServerBar, InfoBarSeverity.Informational, message ?? "");
+        ShowConnection();
+    }
+
     // ---------- тема ----------
 
     private void Theme_SelectionChanged(object sender, SelectionChangedEventArgs e)
