@@ -157,6 +157,12 @@ public sealed class ImmichStubServer : IAsyncDisposable
             }
         });
 
+        app.MapPost("/api/auth/logout", (HttpContext c) =>
+        {
+            lock (s.Gate) s.Sessions.Remove(Session(c).Token);
+            return Results.Json(new { successful = true, redirectUri = "/auth/login" });
+        });
+
         // ---------------- sync ----------------
         app.MapPost("/api/sync/stream", async (HttpContext c) =>
         {

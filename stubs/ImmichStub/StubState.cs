@@ -333,7 +333,7 @@ public sealed class StubState
         }
     }
 
-    /// <summary>Replaces the state with the dump's; every session then has to sync from scratch.</summary>
+    /// <summary>Replaces the state with the dump's: the sign-ins made before it end, and the API key's session has to sync from scratch.</summary>
     public void Restore(string path)
     {
         StubData data;
@@ -343,7 +343,8 @@ public sealed class StubState
         {
             if (data.Users.All(u => u.Id != _configured.Id)) data.Users.Add(_configured);
             D = data;
-            foreach (var s in Sessions.Values) s.NeedsReset = true;
+            Sessions.Clear();
+            if (ApiKeySession is { } k) k.NeedsReset = true;
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -224,12 +225,15 @@ public class UploadBackupJobsTests
         while ((status = await second.Client.GetMaintenanceStatusAsync(default)).Active) await Task.Delay(100);
         Assert.Null(status.Error);
 
-        var server = await second.Client.ListAllAssetsAsync(null, default);
+        // The restore ended the sign-in made before it: the wizard asks to sign in again.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<ImmichApiException>(() => second.Client.GetMeAsync(default))).Status);
+        using var client = new ImmichClient(second.Server.BaseUrl, new ImmichCredentials((await ImmichClient.LoginAsync(second.Server.BaseUrl, Live.Email, Live.Password, default)).AccessToken, null));
+        var server = await client.ListAllAssetsAsync(null, default);
         var manifest = new BackupManifest(root).GetAll().Values.ToList();
         Assert.Equal(manifest.Select(f => (f.AssetId, f.Checksum)).Order(), server.Select(s => (s.Id, s.Checksum)).Order());
-        await sync.RunAsync(second.Client, null, default); // the server asks for a full resync after its restore
+        await sync.RunAsync(client, null, default); // the new sign-in syncs from scratch
         Assert.Equal(2, db.QueryTimeline(TimelineQuery.AllPhotos).Count);
-        var original = await ImmichEditApi.DownloadOriginalBytesAsync(second.Client, manifest[0].AssetId, false, default);
+        var original = await ImmichEditApi.DownloadOriginalBytesAsync(client, manifest[0].AssetId, false, default);
         Assert.Equal(manifest[0].Checksum, Convert.ToBase64String(SHA1.HashData(original)));
     }
 
