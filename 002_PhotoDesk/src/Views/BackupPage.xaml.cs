@@ -86,7 +86,7 @@ public sealed partial class BackupPage : Page
             // anything else an empty one.
             Bar.Value = snap.BytesToCopy > 0 ? Math.Min(1, (double)snap.BytesCopied / snap.BytesToCopy)
                         : snap.Phase == BackupPhase.Done ? 1 : 0;
-            // Scan and Diff do not know the total yet, so the bar only spins during those phases
+            // Listing and Planning do not know the total yet, so the bar only spins during those phases
             // while running.
             Bar.IsIndeterminate = running && snap.Phase is BackupPhase.Listing or BackupPhase.Planning;
             Bar.ShowPaused = svc.Pause.IsPaused;

@@ -74,7 +74,7 @@ public sealed class FinderPhotoTile(FoundPhoto photo, PersonalAssessment assessm
     public Visibility IconVisibility => Thumb == null ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
-    /// The trash kind is checked before the status, so a trash photo is labelled as trash whatever
+    /// The Junk kind is checked before the status, so a junk photo is labelled as junk whatever
     /// its library status; any status not listed falls to "not in library".
     /// </summary>
     public string Badge => Photo.Kind == FoundKind.Junk ? "мусор"
