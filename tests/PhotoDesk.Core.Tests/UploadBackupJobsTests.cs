@@ -140,6 +140,14 @@ public class UploadBackupJobsTests
         await engine.RunAsync(again, new PauseGate(), default);
         Assert.Equal((BackupPhase.Done, 0, 2), (again.Phase, again.CopiedFiles, again.SkippedFiles));
 
+        // A copy kept under the photo's earlier server path is fetched to the new path, and the old file goes.
+        var earlier = Path.Combine(root, BackupEngine.FilesFolder, "earlier", "a.jpg");
+        Directory.CreateDirectory(Path.GetDirectoryName(earlier)!);
+        File.Move(CopyOf(root, a), earlier);
+        new BackupManifest(root).Upsert([new BackupManifest(root).GetAll()[a] with { RelPath = Path.Combine("earlier", "a.jpg") }]);
+        await engine.RunAsync(new BackupProgress(), new PauseGate(), default);
+        Assert.Equal((false, true), (File.Exists(earlier), File.Exists(CopyOf(root, a))));
+
         // Deleted for good on the server: the copy moves to the deleted-files folder.
         var bCopy = CopyOf(root, b);
         await PurgeAsync(live, b);

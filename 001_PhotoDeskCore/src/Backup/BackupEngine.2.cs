@@ -127,6 +127,8 @@ public sealed partial class BackupEngine
 
             p.Phase = BackupPhase.Copying;
             p.Message = plan.Count == 0 ? Lang.T("Все файлы уже в копии.") : Lang.T("Копируем файлы…");
+            // Paths used by the current listing; a previous copy is removed only if no asset uses its path now.
+            var usedPaths = records.Values.Select(r => r.RelPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             await Parallel.ForEachAsync(plan,
                 new ParallelOptions { MaxDegreeOfParallelism = _options.Parallelism, CancellationToken = ct },
@@ -138,6 +140,9 @@ public sealed partial class BackupEngine
                     if (ok)
                     {
                         p.FileCopied(item.IsNew);
+                        if (known.TryGetValue(item.Asset.Id, out var prev) && prev.RelPath != records[item.Asset.Id].RelPath
+                            && !usedPaths.Contains(prev.RelPath))
+                            TryDelete(Path.Combine(_options.Root, FilesFolder, prev.RelPath));
                         // Сохраняем запись сразу — и в памяти, и в манифесте — так копия
                         // защищена, даже если выполнение прервут до конца прогона.
                         pending.Enqueue(records[item.Asset.Id]);
