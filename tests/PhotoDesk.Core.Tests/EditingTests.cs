@@ -57,6 +57,16 @@ public class EditingTests
     }
 
     [Fact]
+    public void Parse_reads_a_second_crop_in_the_frame_the_first_crop_left()
+    {
+        // The left half of the 4000x3000 photo, turned a quarter clockwise, is 3000x2000; its left half there is the original's bottom-left quarter.
+        var state = EditState.Parse(History(("crop", new { x = 0, y = 0, width = 2000, height = 3000 }), ("rotate", new { angle = 90 }),
+            ("crop", new { x = 0, y = 0, width = 1500, height = 2000 })), 4000, 3000);
+
+        Near(new NormRect(0, 0.5, 0.5, 1), state.Crop);
+    }
+
+    [Fact]
     public void Parse_adds_rotations_flags_what_it_cannot_model_and_drops_a_crop_of_the_whole_photo()
     {
         var state = EditState.Parse(History(

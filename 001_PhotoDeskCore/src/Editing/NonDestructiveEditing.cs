@@ -69,11 +69,12 @@ public sealed record EditState(int Angle, NormRect? Crop, bool HasUnsupported)
                 case "crop":
                     // The recorded rectangle is in the rotated-frame image the crop action received,
                     // so normalise against the frame the rectangle was measured in, not the original.
-                    var (frameW, frameH) = angle is 90 or 270 ? (height, width) : (width, height);
                     // Crops compose: each new rectangle is relative to the previous crop. A second
                     // crop of (0.5, 0, 1, 1) inside a prior (0, 0, 0.5, 1) gives (0.25, 0, 0.5,
                     // 1).
                     var prev = crop ?? NormRect.Full;
+                    var rp = EditMath.ToRotated(prev, angle);
+                    var (frameW, frameH) = angle is 90 or 270 ? (height * rp.Width, width * rp.Height) : (width * rp.Width, height * rp.Height);
                     var nx = p.GetProperty("x").GetDouble() / frameW;
                     var ny = p.GetProperty("y").GetDouble() / frameH;
                     var r = EditMath.FromRotated(
