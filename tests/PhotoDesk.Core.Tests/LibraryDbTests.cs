@@ -377,6 +377,13 @@ public sealed class LibraryDbTests : IDisposable
         Assert.Null(new AutoAlbumStore(path).Get("a"));
         Assert.Empty(_db.AutoAlbumMatches(new AutoAlbumQuery("b", [], false, true, null)));
 
+        // A file that can't be read when first loaded is not taken for an empty one that the next save overwrites.
+        var late = new AutoAlbumStore(path);
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => late.Get("b"));
+        late.Save(new AutoAlbumRule { AlbumId = "c" });
+        Assert.Equal(["b", "c"], new AutoAlbumStore(path).All.Select(r => r.AlbumId));
+
         File.WriteAllText(path, "{ broken");
         Assert.Empty(new AutoAlbumStore(path).All);
     }

@@ -87,14 +87,14 @@ public sealed class AutoAlbumStore
         if (_rules is not null) return _rules;
         try
         {
-            // A missing file, a JSON "null", or an unreadable or malformed file all start from an
-            // empty list, and the next save overwrites the file.
+            // A missing file, a JSON "null", or a malformed file all start from an empty list, and
+            // the next save overwrites the file; a read error is thrown and retried next call.
             _rules = File.Exists(path)
                 ? JsonSerializer.Deserialize<List<AutoAlbumRule>>(File.ReadAllText(path), Json)
                     ?? new List<AutoAlbumRule>()
                 : new List<AutoAlbumRule>();
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (JsonException)
         { _rules = new List<AutoAlbumRule>(); }
         return _rules;
     }
