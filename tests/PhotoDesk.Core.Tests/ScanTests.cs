@@ -246,6 +246,7 @@ public class ScanTests
     [InlineData("в мае 1945 года", 1945, 5, null)]
     [InlineData("Март 1945", 1945, 3, null)]
     [InlineData("IV/89", 1989, 4, null)]
+    [InlineData("II/1989", 1989, 2, null)]
     [InlineData("2/1989", 1989, 2, null)]
     [InlineData("лето 1986, потом 12.05.1986", 1986, 5, 12)]
     [InlineData("12.05.'19", 2019, 5, 12)]

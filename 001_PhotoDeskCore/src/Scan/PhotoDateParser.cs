@@ -83,7 +83,7 @@ public static class PhotoDateParser
     //цифры из штампа иногда распознаются буквами: OB.IO.83, 15.0S.86
     private static string FixDigits(string text) =>
         Regex.Replace(text, @"(?<![A-Za-zА-Яа-яЁё])['’`]?[0-9OoIlSZB]{1,4}(?:\s?[./\-\s]\s?['’`]?[0-9OoIlSZB]{1,4}){1,2}",
-            m => !m.Value.Any(char.IsDigit) ? m.Value : new string(m.Value.Select(c => c switch
+            m => !m.Value.Any(char.IsDigit) || Regex.IsMatch(m.Value, @"^I{1,3}\s?/\s?\d{4}(?!\d)") ? m.Value : new string(m.Value.Select(c => c switch
             {
                 'O' or 'o' => '0', 'I' or 'l' => '1', 'S' => '5', 'Z' => '2', 'B' => '8', _ => c
             }).ToArray()));
