@@ -96,6 +96,27 @@ public class UploadBackupJobsTests
         Assert.Equal(UploadState.Done, store.Get().Single().State);
     }
 
+    [Fact]
+    public async Task UploadStoppedMidFileStillFilesWhatItUploadedIntoTheAlbum()
+    {
+        await using var live = await Live.StartAsync();
+        var album = await live.Client.CreateAlbumAsync("Лето", []);
+        var store = new UploadStore(Path.Combine(live.Dir, "upload.db"));
+        var first = live.Image("a.jpg");
+        File.WriteAllBytes(Path.Combine(live.Dir, "b.mp4"), RandomNumberGenerator.GetBytes(64 << 20));
+        store.Enqueue([first, Path.Combine(live.Dir, "b.mp4")], album.Id, UploadStore.SourceManual, confirmed: true);
+        var p = new UploadProgress();
+        using var cts = new CancellationTokenSource();
+        var run = new UploadEngine(live.Client, store, parallelism: 1).RunAsync(p, new PauseGate(), cts.Token);
+        // Stopped once the second file has begun to go out.
+        while (p.BytesSent <= new FileInfo(first).Length && !run.IsCompleted) await Task.Delay(1);
+        cts.Cancel();
+        await run;
+
+        Assert.Equal((UploadPhase.Stopped, 1), (p.Phase, p.Snapshot().Uploaded));
+        Assert.Equal(1, (await live.Client.GetAlbumsAsync(default)).Single().AssetCount);
+    }
+
     /// <summary>Two assets on the server, synced, and one backup run into Dir/backup.</summary>
     static async Task<(string A, string B, BackupEngine Engine, string Root, LibraryDb Db)> BackedUpAsync(Live live)
     {

@@ -122,7 +122,7 @@ public sealed class UploadEngine
                         store.SetHash(item.Id, hash);
                         hashes[item.Id] = hash;
                     }
-                    catch (IOException ex)
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
                         // A file that cannot be read is marked Failed and left out of the server
                         // check. It still counts as hashed, so progress reaches ToPrepare.
@@ -259,10 +259,15 @@ public sealed class UploadEngine
         // Order matters. Live Photo videos finish first so that a still uploaded afterwards can
         // find its video's asset id and send it as the pair link. Running both lists in one pass
         // would leave some stills unlinked.
-        await Parallel.ForEachAsync(videos, options, (item, token) => new ValueTask(UploadOne(item, token)));
-        await Parallel.ForEachAsync(others, options, (item, token) => new ValueTask(UploadOne(item, token)));
-
-        await AddToAlbumsAsync(albumAdds, ct);
+        try
+        {
+            await Parallel.ForEachAsync(videos, options, (item, token) => new ValueTask(UploadOne(item, token)));
+            await Parallel.ForEachAsync(others, options, (item, token) => new ValueTask(UploadOne(item, token)));
+        }
+        finally
+        {
+            await AddToAlbumsAsync(albumAdds, CancellationToken.None);
+        }
     }
 
     private async Task AddToAlbumsAsync(Dictionary<string, List<string>> adds, CancellationToken ct)
