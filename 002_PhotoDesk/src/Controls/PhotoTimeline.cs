@@ -80,29 +80,10 @@ public sealed partial class PhotoTimeline : UserControl
         // The single-click delay is the system double-click time, capped at 350 ms so opening a
         // photo never waits longer than that.
         _openTimer = CreateTimer(Math.Min(GetDoubleClickTime(), 350), OpenPending);
-        AppServices.Library.LibraryChanged += () => _libraryReloadTimer.Start();
+        Loaded += (_, _) => AttachServiceEvents();
+        Unloaded += (_, _) => DetachServiceEvents();
         // колесо мыши при удержании Ctrl — увеличить/уменьшить высоту строки
         AddHandler(UIElement.PointerWheelChangedEvent, new PointerEventHandler(OnPointerWheelChanged), true);
-        EditService.AssetEdited += (id) =>
-        {
-            // The edited photo's cached thumbnail is gone, so it is reloaded.
-            foreach (var item in _all.Where(i => i.Id == id)) { item.Unload(); item.Load(); } // миниатюра перегружается из кэша, которого больше нет
-        };
-        GiftPicks.Changed += () =>
-        {
-            foreach (var item in _all) item.IsGiftPick = GiftPicks.Contains(item.Id);
-        };
-        Ratings.Changed += () =>
-        {
-            foreach (var item in _all) item.Rating = Ratings.Get(item.Id);
-        };
-        // избранное могли изменить на телефоне или в веб-версии — сетка должна показывать актуальное
-        AppServices.FavoritesChanged += (ids, isFavorite) =>
-        {
-            // Updates come in as ids, and only photos present in this timeline change.
-            var changed = ids.ToHashSet();
-            foreach (var item in _all.Where(i => changed.Contains(i.Id))) item.IsFavorite = isFavorite;
-        };
         AddShortcut(VirtualKey.Escape, VirtualKeyModifiers.None, () =>
         {
             if (_selected.Count == 0) return false;
@@ -117,6 +98,65 @@ public sealed partial class PhotoTimeline : UserControl
             SelectAll();
             return true;
         });
+    }
+
+    private bool _serviceEventsAttached;
+    private bool _serviceEventsWereDetached;
+
+    // Подписки на статические события держим, только пока лента в дереве, иначе они удерживают её в памяти.
+    private void AttachServiceEvents()
+    {
+        if (_serviceEventsAttached) return;
+        _serviceEventsAttached = true;
+        AppServices.Library.LibraryChanged += OnLibraryChanged;
+        EditService.AssetEdited += OnAssetEdited;
+        GiftPicks.Changed += OnGiftPicksChanged;
+        Ratings.Changed += OnRatingsChanged;
+        AppServices.FavoritesChanged += OnFavoritesChanged;
+        if (!_serviceEventsWereDetached) return;
+        // пока ленты не было в дереве, изменения до неё не доходили — подтянуть актуальное
+        _libraryReloadTimer.Start();
+        OnGiftPicksChanged();
+        OnRatingsChanged();
+    }
+
+    private void DetachServiceEvents()
+    {
+        if (!_serviceEventsAttached) return;
+        _serviceEventsAttached = false;
+        _serviceEventsWereDetached = true;
+        AppServices.Library.LibraryChanged -= OnLibraryChanged;
+        EditService.AssetEdited -= OnAssetEdited;
+        GiftPicks.Changed -= OnGiftPicksChanged;
+        Ratings.Changed -= OnRatingsChanged;
+        AppServices.FavoritesChanged -= OnFavoritesChanged;
+        _libraryReloadTimer.Stop();
+    }
+
+    private void OnLibraryChanged() => _libraryReloadTimer.Start();
+
+    private void OnAssetEdited(string id)
+    {
+        // The edited photo's cached thumbnail is gone, so it is reloaded.
+        foreach (var item in _all.Where(i => i.Id == id)) { item.Unload(); item.Load(); } // миниатюра перегружается из кэша, которого больше нет
+    }
+
+    private void OnGiftPicksChanged()
+    {
+        foreach (var item in _all) item.IsGiftPick = GiftPicks.Contains(item.Id);
+    }
+
+    private void OnRatingsChanged()
+    {
+        foreach (var item in _all) item.Rating = Ratings.Get(item.Id);
+    }
+
+    // избранное могли изменить на телефоне или в веб-версии — сетка должна показывать актуальное
+    private void OnFavoritesChanged(IEnumerable<string> ids, bool isFavorite)
+    {
+        // Updates come in as ids, and only photos present in this timeline change.
+        var changed = ids.ToHashSet();
+        foreach (var item in _all.Where(i => changed.Contains(i.Id))) item.IsFavorite = isFavorite;
     }
 
     /// <summary>показывать в шапке группы галку выбора всего месяца</summary>
