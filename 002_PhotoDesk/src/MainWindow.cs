@@ -193,6 +193,11 @@ public sealed partial class MainWindow : Window
             // Closing has to be cancelled synchronously, before the await; the dialog's answer
             // arrives later and, on agreement, calls Close again.
             args.Cancel = true;
+            if (_closeDialogOpen)
+            {
+                return;
+            }
+
             string work = uploading && backing ? "Идут загрузка фото и резервное копирование"
                 : uploading ? "Идёт загрузка фото в Immich" : "Идёт резервное копирование";
             ContentDialog dialog = new()
@@ -205,7 +210,18 @@ public sealed partial class MainWindow : Window
                 CloseButtonText = "Продолжить работу",
                 DefaultButton = ContentDialogButton.Close,
             };
-            if (await dialog.ShowAsync() == ContentDialogResult.Primary)
+            _closeDialogOpen = true;
+            ContentDialogResult answer;
+            try
+            {
+                answer = await dialog.ShowAsync();
+            }
+            finally
+            {
+                _closeDialogOpen = false;
+            }
+
+            if (answer == ContentDialogResult.Primary)
             {
                 AppServices.Upload.Stop();
                 AppServices.Backup.Stop();
@@ -245,6 +261,7 @@ public sealed partial class MainWindow : Window
     public void Navigate(Type page, object? parameter = null) => ContentFrame.Navigate(page, parameter);
 
     private bool _closeConfirmed;
+    private bool _closeDialogOpen;
 
     private string? _noticeAlbumId;
     private DispatcherQueueTimer? _noticeTimer;
