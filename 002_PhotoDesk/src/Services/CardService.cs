@@ -43,7 +43,9 @@ public static class CardService
             .Select(i => Math.Clamp((int)Math.Round(((i + (shuffleSeed == 0 ? 0.5 : rnd.NextDouble())) * assets.Count / wanted) - 0.5), 0, assets.Count - 1))
             .Distinct().Select(i => assets[i]).ToList();
         List<CardFace> faces = [];
-        foreach ((string Id, DateTime? Date) in picked)
+        // Every other pick is tried first so an early stop still spans the whole timeline; the
+        // rest serve as spares.
+        foreach ((string Id, DateTime? Date) in picked.Where((_, i) => i % 2 == 0).Concat(picked.Where((_, i) => i % 2 == 1)))
         {
             if (faces.Count >= count)
             {
