@@ -24,18 +24,27 @@ public sealed partial class BackupPage : Page
     public BackupPage()
     {
         InitializeComponent();
-        // Updated can fire for every progress tick. The summary is only reloaded once the job is
-        // no longer running, so the disk scan in GetSummary does not repeat during a copy.
-        AppServices.Backup.Updated += () =>
-        {
-            Render();
-            if (!AppServices.Backup.IsRunning)
-                _ = RefreshSummaryAsync();
-        };
+    }
+
+    // Updated can fire for every progress tick. The summary is only reloaded once the job is
+    // no longer running, so the disk scan in GetSummary does not repeat during a copy.
+    private void OnBackupUpdated()
+    {
+        Render();
+        if (!AppServices.Backup.IsRunning)
+            _ = RefreshSummaryAsync();
+    }
+
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+        AppServices.Backup.Updated -= OnBackupUpdated;
+        base.OnNavigatedFrom(e);
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
+        AppServices.Backup.Updated -= OnBackupUpdated;
+        AppServices.Backup.Updated += OnBackupUpdated;
         FillSettings();
         Render();
         await RefreshSummaryAsync();
