@@ -715,8 +715,8 @@ public sealed partial class DeskPage : Page, IBackHandler
 
             var photo = MakePrint(print, liveShadow: false);
             var (width, height) = SizePrint(photo, photoWidth, photoHeight);
-            var left = Math.Clamp(area.X + print.Cx * area.Width - width / 2, area.X, area.Right - width);
-            var top = Math.Clamp(area.Y + print.Cy * area.Height - height / 2, area.Y, area.Bottom - height);
+            var left = Math.Clamp(area.X + print.Cx * area.Width - width / 2, area.X, Math.Max(area.X, area.Right - width));
+            var top = Math.Clamp(area.Y + print.Cy * area.Height - height / 2, area.Y, Math.Max(area.Y, area.Bottom - height));
             // Мягкая тень под снимком: живой тени на картинке нет.
             for (int i = 3; i >= 1; i--)
             {
