@@ -71,6 +71,10 @@ public sealed partial class DuplicatesPage : Page, IBackHandler
             // cancelled it or leaving the page now owns them.
             return;
         }
+        catch (Exception ex)
+        {
+            ShowResult(InfoBarSeverity.Error, "Не удалось найти копии: " + ex.Message);
+        }
         finally
         {
             Progress.Visibility = Visibility.Collapsed;
