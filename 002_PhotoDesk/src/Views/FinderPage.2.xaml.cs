@@ -61,7 +61,7 @@ namespace PhotoDesk.Views
             };
         }
 
-        IEnumerable<CheckBox> PlaceChecks() => PlacesPanel.Children.OfType<Border>().Select(card => card.Child).OfType<CheckBox>();
+        IEnumerable<CheckBox> PlaceChecks() => PlacesPanel.Children.OfType<Border>().Select(card => card.Child).OfType<StackPanel>().SelectMany(row => row.Children.OfType<CheckBox>());
 
         List<string> CheckedRoots()
         {
@@ -124,6 +124,7 @@ namespace PhotoDesk.Views
             if (_cts is not null) return;
             var roots = CheckedRoots();
             if (roots.Count == 0) { StatusText.Text = "Отметьте хотя бы один диск или папку."; return; }
+            _cts = new CancellationTokenSource();   // занимаем сразу, до первого await
 
             var sizes = AppServices.Library.HasData ? await AppServices.Library.GetFileSizesAsync() : null;
             var client = DemoMode.IsOn ? null : AppServices.Connection.Client;
@@ -131,7 +132,6 @@ namespace PhotoDesk.Views
             // Папку для резервных копий из поиска исключаем: это наши собственные снимки, не «потерянное фото».
             if (Settings.BackupFolder is { Length: > 0 } backupFolder) finder.Excluded.Add(backupFolder);
             finder.Found += batch => _incoming.Enqueue(batch);
-            _cts = new CancellationTokenSource();
             _pause = new PauseGate();
             _progress = new FinderProgress();
             _runRoots = roots;
