@@ -49,12 +49,16 @@ public sealed partial class GiftAlbumPage : Page
         // Списки для подсказок — один раз; повтор превратит каждый приход сюда в запрос к серверу.
         if (_people.Count == 0)
         {
-            var people = await AppServices.Library.GetPeopleAsync();
-            // Hidden people and people without a name are left out, because suggestions match on
-            // the name alone.
-            _people = [.. people.Where(p => !p.IsHidden && p.Name.Length > 0).OrderBy(p => p.Name)];
-            AlbumBox.ItemsSource = (await AppServices.Library.GetAlbumsAsync()).OrderBy(a => a.AlbumName).ToList();
-            AlbumBox.DisplayMemberPath = nameof(AlbumDto.AlbumName);
+            try
+            {
+                var people = await AppServices.Library.GetPeopleAsync();
+                // Hidden people and people without a name are left out, because suggestions match on
+                // the name alone.
+                _people = [.. people.Where(p => !p.IsHidden && p.Name.Length > 0).OrderBy(p => p.Name)];
+                AlbumBox.ItemsSource = (await AppServices.Library.GetAlbumsAsync()).OrderBy(a => a.AlbumName).ToList();
+                AlbumBox.DisplayMemberPath = nameof(AlbumDto.AlbumName);
+            }
+            catch (Exception ex) { Show(InfoBarSeverity.Error, ex.Message); }
         }
 
         // Пришли со страницы человека — готовый альбом о нём.
