@@ -162,7 +162,7 @@ public sealed partial class RestorePage : Page
                 // leaves the icon showing.
                 Thumbnail = await PhotoDesk.Services.ImageLoader.FromBytesAsync(await System.IO.File.ReadAllBytesAsync(path), 320);
             }
-            catch (IOException) { }
+            catch (Exception) { }
         }
 
         [ObservableProperty] private ImageSource? _thumbnail;
