@@ -183,12 +183,12 @@ public sealed partial class ScanPage : Page, IBackHandler
             }
             ShowResults();
             // The cards are shown first and their previews rendered afterwards, one after another.
-            foreach (var result in _results) await result.RefreshAsync();
+            foreach (var result in _results.ToList()) await result.RefreshAsync();
 
             // Read dates printed on the photos so they do not have to be typed in by hand.
             StatusText.Text = "Ищем даты на фото…";
             var found = 0;
-            foreach (var result in _results)
+            foreach (var result in _results.ToList())
             {
                 // The date is read from the full-size photo, without the card's turns or
                 // enhancement.
@@ -280,7 +280,7 @@ public sealed partial class ScanPage : Page, IBackHandler
         AppServices.Settings.Current.ScanAutoEnhance = on;
         AppServices.Settings.Save();
         // The cards are updated one by one; each refresh is awaited before the next starts.
-        foreach (var result in _results) await result.SetEnhancedAsync(on);
+        foreach (var result in _results.ToList()) await result.SetEnhancedAsync(on);
     }
 
     private void BatchCaption_Click(object sender, RoutedEventArgs e)
@@ -323,8 +323,10 @@ public sealed partial class ScanPage : Page, IBackHandler
             var saved = new List<(string Path, string Caption)>();
             SavedCard.Visibility = Visibility.Collapsed;
 
-            foreach (var result in _results)
+            foreach (var result in _results.ToList())
             {
+                // A photo discarded while the batch is being saved is left out.
+                if (!_results.Contains(result)) continue;
                 var path = Path.Combine(folder, $"Скан {stamp:yyyy-MM-dd HH-mm-ss} {result.Number:D2}.jpg");
                 // Everything read from the card's controls is copied to locals here, because the
                 // work below runs off the UI thread.
