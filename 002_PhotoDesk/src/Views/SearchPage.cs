@@ -470,6 +470,7 @@ public sealed partial class SearchPage
         var assets = (await AppServices.Library.GetAssetsAsync(_miniMapArea))
             .OrderByDescending(a => a.LocalDateTime, StringComparer.Ordinal).ToList();
         if (version != _searchVersion) return;
+        Busy.IsActive = false;
         ExplorePanel.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
         ResultsHeader.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
         ResultsTitle.Text = "На карте";
