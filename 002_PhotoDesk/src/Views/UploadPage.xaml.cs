@@ -26,8 +26,12 @@ public sealed partial class UploadPage : Page
     public UploadPage()
     {
         InitializeComponent();
-        // Render is subscribed once per page instance and never removed here.
-        AppServices.Upload.Updated += Render;
+    }
+
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+        base.OnNavigatedFrom(e);
+        AppServices.Upload.Updated -= Render;
     }
 
     /// <summary>
@@ -36,6 +40,8 @@ public sealed partial class UploadPage : Page
     /// </summary>
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
+        // Render is subscribed while the page is shown and removed in OnNavigatedFrom.
+        AppServices.Upload.Updated += Render;
         await LoadAlbumsAsync();
         RenderWatched();
         Render();
