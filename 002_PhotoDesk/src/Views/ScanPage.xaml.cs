@@ -84,7 +84,10 @@ public sealed partial class ScanPage : Page, IBackHandler
 
     private async Task LoadAlbumsAsync()
     {
-        var items = await AppServices.Library.GetAlbumsAsync();
+        // A server that fails to answer leaves only "Без альбома" in the list.
+        List<PhotoDesk.Core.Immich.AlbumDto> items;
+        try { items = await AppServices.Library.GetAlbumsAsync(); }
+        catch (Exception) { items = []; }
         // The album chosen before the reload is remembered by id, not index, because the list is
         // rebuilt and its order can change. Index 0 is "no album", so it has no id.
         var selected = AlbumBox.SelectedIndex > 0 ? _albums[AlbumBox.SelectedIndex].Id : null;

@@ -52,7 +52,10 @@ public sealed partial class UploadPage : Page
 
     private async Task LoadAlbumsAsync()
     {
-        var albums = await AppServices.Library.GetAlbumsAsync();
+        // A server that fails to answer leaves only "Без альбома" in the list.
+        List<PhotoDesk.Core.Immich.AlbumDto> albums;
+        try { albums = await AppServices.Library.GetAlbumsAsync(); }
+        catch (Exception) { albums = []; }
         // "Shared with me" albums aren't uploadable targets.
         _albums = [(null, "Без альбома"),
             .. albums.Where(a => !a.Shared).OrderBy(a => a.AlbumName).Select(a => ((string?)a.Id, a.AlbumName))];
