@@ -11,7 +11,7 @@ public static class PhotoDateParser
 
     //только года, которые могли быть написаны на фотографии: от 1880 до сегодня.
     //любое другое 4-значное число — размер кадра, див заказа — не даёт даты
-    private static int? of(string y, ref int maxYear)
+    private static int? YearOf(string y, ref int maxYear)
     {
         int year = int.Parse(y.TrimStart('\'', '’', '`'), CultureInfo.InvariantCulture);
         // A year of one or two digits is windowed on the current year: with maxYear 2024, "'86"
@@ -23,7 +23,7 @@ public static class PhotoDateParser
         return year >= 1880 && year <= maxYear ? year : null;
     }
 
-    private static void og(int? y, int? m, int? d, ref List<ApproxDate> found, int maxYear)
+    private static void AddIfValid(int? y, int? m, int? d, ref List<ApproxDate> found, int maxYear)
     {
         if (y is null || m is < 1 or > 12) return;
         // A day is accepted only together with a month and only if it exists in that month of that
@@ -43,24 +43,24 @@ public static class PhotoDateParser
         int maxYear = DateTime.Now.Year;
 
         foreach (Match m in Regex.Matches(t, @"(?<!\d)(\d{1,2})\s?[./\-]\s?(\d{1,2})\s?[./\-]\s?('?\d{4}|'?\d{2})(?!\d)"))
-            og(of(m.Groups[3].Value, ref maxYear), Int(m.Groups[2]), Int(m.Groups[1]), ref found, maxYear);         //дд.мм.гггг
+            AddIfValid(YearOf(m.Groups[3].Value, ref maxYear), Int(m.Groups[2]), Int(m.Groups[1]), ref found, maxYear);         //дд.мм.гггг
         foreach (Match m in Regex.Matches(t, @"(?<!\d)(\d{4})\s?[./\-]\s?(\d{1,2})\s?[./\-]\s?(\d{1,2})(?!\d)"))
-            og(of(m.Groups[1].Value, ref maxYear), Int(m.Groups[2]), Int(m.Groups[3]), ref found, maxYear);         //гггг.мм.дд
+            AddIfValid(YearOf(m.Groups[1].Value, ref maxYear), Int(m.Groups[2]), Int(m.Groups[3]), ref found, maxYear);         //гггг.мм.дд
         foreach (Match m in Regex.Matches(t, @"['’`](\d{2})\s+(\d{1,2})\s+(\d{1,2})(?!\d)"))
-            og(of(m.Groups[1].Value, ref maxYear), Int(m.Groups[2]), Int(m.Groups[3]), ref found, maxYear);         //'гг мм дд – "ライブ'86 8 9 4"
+            AddIfValid(YearOf(m.Groups[1].Value, ref maxYear), Int(m.Groups[2]), Int(m.Groups[3]), ref found, maxYear);         //'гг мм дд – "ライブ'86 8 9 4"
         foreach (Match m in Regex.Matches(t, @"(?<!\d)(\d{1,2})\s+(\d{1,2})\s+['’`](\d{2})(?!\d)"))
         {
             int a = Int(m.Groups[1]), b = Int(m.Groups[2]);
             // When the second number cannot be a month but the first can, the pair is read as
             // month then day.
             if (b > 12 && a <= 12) (a, b) = (b, a);                                          //мм дд 'гг, если второе число > 12
-            og(of(m.Groups[3].Value, ref maxYear), b, a, ref found, maxYear);
+            AddIfValid(YearOf(m.Groups[3].Value, ref maxYear), b, a, ref found, maxYear);
         }
         foreach (Match m in Regex.Matches(t, @"(?:(?<!\d)(\d{1,2})\s+)?([А-Яа-яЁё]{3,9})\.?\s+('?\d{4}|'\d{2})(?!\d)"))
         {                                                                        //словом: 29 Октябрь 1989 / Январь 1986
             int? mo = MonthOf(m.Groups[2].Value);
             if (mo is not null)
-                og(of(m.Groups[3].Value, ref maxYear), mo, m.Groups[1].Success ? Int(m.Groups[1]) : null, ref found, maxYear);
+                AddIfValid(YearOf(m.Groups[3].Value, ref maxYear), mo, m.Groups[1].Success ? Int(m.Groups[1]) : null, ref found, maxYear);
         }
         foreach (Match m in Regex.Matches(t, @"(?<![\d./])(\d{1,2}|[IVX]{1,4})\s?[./\-]\s?('?\d{4}|\d{2})(?![\d./])"))
         {
@@ -71,10 +71,10 @@ public static class PhotoDateParser
             // A numeric month needs a four-digit year, because "2/89" is too easily part of
             // something else; a Roman month may take a two-digit year.
             if (mo >= 1 && (m.Groups[2].Value.Length == 4 || !char.IsDigit(rn[0])))
-                og(of(m.Groups[2].Value, ref maxYear), mo, null, ref found, maxYear);
+                AddIfValid(YearOf(m.Groups[2].Value, ref maxYear), mo, null, ref found, maxYear);
         }
         foreach (Match m in Regex.Matches(t, @"(?<![\d./\-])(18[89]\d|19\d\d|20[0-4]\d)(?![\d./\-])"))
-            og(of(m.Groups[1].Value, ref maxYear), null, null, ref found, maxYear);  //просто год
+            AddIfValid(YearOf(m.Groups[1].Value, ref maxYear), null, null, ref found, maxYear);  //просто год
 
         // Duplicates from overlapping patterns are merged, and the most exact dates come first.
         return found.Distinct().OrderByDescending(d => d.Accuracy).ToList();
