@@ -97,12 +97,12 @@ public sealed partial class BackupEngine
                     cached = await Sha1Async(target, new BackupProgress(), ct) == a.Checksum;
                 }
 
-                meta.TryGetValue(a.Id, out var x);
+                meta.TryGetValue(a.Id, out var extras);
                 // Records are built for every asset up front, so the copy loop only enqueues them;
                 // the deletion fields start null and RestoredTo carries over from the old record.
                 records[a.Id] = new BackupFile(
                     a.Id, rel, a.Checksum, a.Size ?? (info.Exists ? info.Length : 0), a.FileName,
-                    a.FileCreatedAt, a.IsFavorite, x?.Rating, x?.Description, x?.AlbumsJson ?? "[]",
+                    a.FileCreatedAt, a.IsFavorite, extras?.Rating, extras?.Description, extras?.AlbumsJson ?? "[]",
                     null, null, old?.RestoredTo);
 
                 if (cached)
@@ -355,8 +355,7 @@ public sealed partial class BackupEngine
                 }
 
                 // DeletedAt is stored in UTC so PurgeDeleted can compare it with UtcNow.
-                var deleted = f with { DeletedAt = DateTime.UtcNow, DeletedPath = relDeleted };
-                records.Add(deleted);
+                records.Add(f with { DeletedAt = DateTime.UtcNow, DeletedPath = relDeleted });
                 p.DeletedFileMoved();
             }
             catch (IOException ex)

@@ -12,12 +12,12 @@ namespace PhotoDesk.Core.Demo;
 public static class DemoMode
 {
     static readonly string[] Args = Environment.GetCommandLineArgs();
-    static readonly int At = Array.IndexOf(Args, "--demo");
+    static readonly int DemoArgIndex = Array.IndexOf(Args, "--demo");
 
-    public static bool IsOn => At >= 0;
+    public static bool IsOn => DemoArgIndex >= 0;
 
     /// <summary>Экран, который открывается сразу (слово после <c>--demo</c>), или null.</summary>
-    public static string? StartPage => IsOn && At + 1 < Args.Length && !Args[At + 1].StartsWith("--") ? Args[At + 1] : null;
+    public static string? StartPage => IsOn && DemoArgIndex + 1 < Args.Length && !Args[DemoArgIndex + 1].StartsWith("--") ? Args[DemoArgIndex + 1] : null;
 
     /// <summary>Владелец демо-архива.</summary>
     public static UserDto User { get; } = new() { Id = "d0e1a2b3-0000-4000-8000-000000000001", Name = "Демо", Email = "demo@photodesk.local" };

@@ -173,32 +173,32 @@ public sealed partial class ImmichClient : IDisposable
         {
             body["personIds"] = f.PersonIds;
         }
-        if (f.From is { } f0)
+        if (f.From is { } from)
         {
             // The dates are written as midnight UTC regardless of local time zone.
-            body["takenAfter"] = f0.ToString("yyyy-MM-dd'T00:00:00.000Z'");
+            body["takenAfter"] = from.ToString("yyyy-MM-dd'T00:00:00.000Z'");
         }
-        if (f.To is { } t0)
+        if (f.To is { } to)
         {
             // The end date is inclusive: one day is added and used as the exclusive upper bound.
             // For example, To = 2020-03-05 sends takenBefore 2020-03-06T00:00:00.000Z.
-            body["takenBefore"] = t0.AddDays(1).ToString("yyyy-MM-dd'T00:00:00.000Z'");
+            body["takenBefore"] = to.AddDays(1).ToString("yyyy-MM-dd'T00:00:00.000Z'");
         }
-        if (f.Country is { } ct0)
+        if (f.Country is { } country)
         {
-            body["country"] = ct0;
+            body["country"] = country;
         }
-        if (f.City is { } ci0)
+        if (f.City is { } city)
         {
-            body["city"] = ci0;
+            body["city"] = city;
         }
-        if (f.Make is { } mk)
+        if (f.Make is { } make)
         {
-            body["make"] = mk;
+            body["make"] = make;
         }
-        if (f.Model is { } md)
+        if (f.Model is { } model)
         {
-            body["model"] = md;
+            body["model"] = model;
         }
         if (f.IsVideo is { } video)
         {
@@ -208,9 +208,9 @@ public sealed partial class ImmichClient : IDisposable
         {
             body["isFavorite"] = true;
         }
-        if (f.MinRating is { } rt)
+        if (f.MinRating is { } rating)
         {
-            body["rating"] = rt;
+            body["rating"] = rating;
         }
         // Runs after MinRating so it overwrites any minimum rating: rejected-only wins when both
         // are set.
@@ -222,9 +222,9 @@ public sealed partial class ImmichClient : IDisposable
         {
             body["isNotInAlbum"] = true;
         }
-        if (f.AlbumId is { } alb)
+        if (f.AlbumId is { } albumId)
         {
-            body["albumIds"] = new[] { alb };
+            body["albumIds"] = new[] { albumId };
         }
         using HttpResponseMessage resp = await SendRawAsync(HttpMethod.Post, "search/smart", body, ct).ConfigureAwait(false);
         SearchResponseDto? result = await resp.Content.ReadFromJsonAsync<SearchResponseDto>(Json, ct).ConfigureAwait(false);

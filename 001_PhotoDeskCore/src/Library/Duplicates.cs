@@ -31,7 +31,7 @@ public static class Duplicates
 
     public static List<DupGroup> Find(IReadOnlyList<DupPhoto> photos, IEnumerable<(string A, string B)> hints)
     {
-        var at = photos.Select((p, i) => (p.Id, i)).ToDictionary(x => x.Id, x => x.i);
+        var indexById = photos.Select((p, i) => (p.Id, i)).ToDictionary(x => x.Id, x => x.i);
         var pairs = new HashSet<(int, int)>();
         void Pair(int a, int b) { if (a != b) pairs.Add(a < b ? (a, b) : (b, a)); }
 
@@ -55,7 +55,7 @@ public static class Duplicates
                         for (int j = i + 1; j < l.Count; j++) Pair(l[i], l[j]);
         }
         foreach (var (a, b) in hints)
-            if (at.TryGetValue(a, out var ia) && at.TryGetValue(b, out var ib)) Pair(ia, ib);
+            if (indexById.TryGetValue(a, out var ia) && indexById.TryGetValue(b, out var ib)) Pair(ia, ib);
 
         // Объединение в группы
         var parent = Enumerable.Range(0, photos.Count).ToArray();
@@ -70,11 +70,10 @@ public static class Duplicates
             inGroups.Add(a); inGroups.Add(b);
         }
 
-        var groups = inGroups.GroupBy(Root)
-            .Select(Mk).OrderByDescending(g => g.Keep.Taken).ToList();
-        return groups;
+        return inGroups.GroupBy(Root)
+            .Select(ToGroup).OrderByDescending(g => g.Keep.Taken).ToList();
 
-        DupGroup Mk(IGrouping<int, int> g) => new(g.Select(i => photos[i])
+        DupGroup ToGroup(IGrouping<int, int> g) => new(g.Select(i => photos[i])
             .OrderByDescending(Score).ThenBy(p => p.Taken).ToList());
     }
 

@@ -140,10 +140,9 @@ public sealed class SyncService
                     ("$h", Int(d, "height")), ("$hash", Str(d, "thumbhash")), ("$name", Str(d, "originalFileName")), ("$stack", Str(d, "stackId")));
                 return true;
             case "AssetDelete":
-                var id1 = Str(d, "assetId")!;
                 // The exif row and album links for the asset are removed too, so no rows point to
                 // an asset that no longer exists.
-                LibraryDb.Exec(c, "DELETE FROM assets WHERE id = $id; DELETE FROM exif WHERE asset_id = $id; DELETE FROM album_assets WHERE asset_id = $id;", ("$id", id1));
+                LibraryDb.Exec(c, "DELETE FROM assets WHERE id = $id; DELETE FROM exif WHERE asset_id = $id; DELETE FROM album_assets WHERE asset_id = $id;", ("$id", Str(d, "assetId")));
                 return true;
             case "AssetExif": case "AlbumAssetExifCreate": case "AlbumAssetExifUpdate": case "AlbumAssetExifBackfill":
                 LibraryDb.Exec(c,

@@ -13,9 +13,9 @@ public sealed record PhotoFrame(double Cx, double Cy, double Width, double Heigh
         // centre.
         double a = Angle * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
         double w = Width / 2, h = Height / 2;
-        (double, double) p(double x, double y) => (Cx + x * c - y * s, Cy + x * s + y * c);
+        (double, double) Corner(double x, double y) => (Cx + x * c - y * s, Cy + x * s + y * c);
         // The order BL, BR, TR, TL holds as long as y grows upward; with image rows growing
         // downward the first two corners lie at the top.
-        return [p(-w, -h), p(w, -h), p(w, h), p(-w, h)];
+        return [Corner(-w, -h), Corner(w, -h), Corner(w, h), Corner(-w, h)];
     }
 }

@@ -90,8 +90,8 @@ public static class WiaScanner
 
                 // WIA item collections are 1-based, so index 1 is the first item.
                 dynamic item = device.Items[1];
-                // Values other than 0 for ScanColor map to intent 2; only 0 maps to intent 1.
-                Write(item.Properties, CurrentIntent, (int)color == 0 ? 1 : 2);
+                // Colour maps to intent 1 and grey to intent 2.
+                Write(item.Properties, CurrentIntent, color == ScanColor.Color ? 1 : 2);
                 Write(item.Properties, HorizontalResolution, dpi);
                 Write(item.Properties, VerticalResolution, dpi);
                 Write(item.Properties, HorizontalStart, 0);

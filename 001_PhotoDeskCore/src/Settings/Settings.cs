@@ -28,8 +28,7 @@ public sealed class AppDefaults
             if (File.Exists(path))
             {
                 // Keys match property names regardless of case.
-                var defaults = JsonSerializer.Deserialize<AppDefaults>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                return defaults ?? new AppDefaults();
+                return JsonSerializer.Deserialize<AppDefaults>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new AppDefaults();
             }
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)

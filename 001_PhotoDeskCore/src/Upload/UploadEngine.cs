@@ -74,7 +74,7 @@ public sealed class UploadEngine
 
             // After uploading, only unconfirmed manual picks remain in Ready. Their count and
             // bytes tell the interface what still needs confirmation.
-            var awaiting = store.Get(UploadState.Ready).Where(i => !i.Confirmed && i.Source == "manual").ToList();
+            var awaiting = store.Get(UploadState.Ready).Where(i => !i.Confirmed && i.Source == UploadStore.SourceManual).ToList();
             p.AwaitingConfirmation = awaiting.Count;
             p.AwaitingBytes = awaiting.Sum(i => i.Size);
             p.Phase = awaiting.Count > 0 ? UploadPhase.WaitingForConfirmation : UploadPhase.Done;
@@ -172,7 +172,7 @@ public sealed class UploadEngine
     {
         // Only manual picks need confirmation. Items from any other source upload without it.
         var ready = store.Get(UploadState.Ready)
-            .Where(i => i.Confirmed || i.Source != "manual").ToList();
+            .Where(i => i.Confirmed || i.Source != UploadStore.SourceManual).ToList();
         if (ready.Count == 0) return;
 
         p.Phase = UploadPhase.Uploading;
@@ -213,13 +213,13 @@ public sealed class UploadEngine
                 // creation time later than the write time.
                 var fileCreated = info.CreationTimeUtc < info.LastWriteTimeUtc ? info.CreationTimeUtc : info.LastWriteTimeUtc;
                 // для файлов из Finder дата из имени файла точнее меток файловой системы
-                if (item.Source == "finder")
+                if (item.Source == UploadStore.SourceFinder)
                 {
                     // The date parsed from the file name is used only when it carries no doubt. It
                     // is read as local time and converted to UTC.
-                    var nd = Library.FileNameDates.Parse(info.Name, DateTime.Now);
-                    if (nd is not null && nd.Doubt is null)
-                        fileCreated = DateTime.SpecifyKind(nd.Date, DateTimeKind.Local).ToUniversalTime();
+                    var nameDate = Library.FileNameDates.Parse(info.Name, DateTime.Now);
+                    if (nameDate is not null && nameDate.Doubt is null)
+                        fileCreated = DateTime.SpecifyKind(nameDate.Date, DateTimeKind.Local).ToUniversalTime();
                 }
 
                 // The pair id comes first from this run's uploads. If the video was uploaded in an
@@ -231,11 +231,10 @@ public sealed class UploadEngine
                     pairId = uploadedIds.GetValueOrDefault(video.Id)
                         ?? store.Get().FirstOrDefault(x => x.Id == video.Id)?.AssetId;
 
-                long sent = 0;
                 var (assetId, duplicate) = await ImmichUploadApi.UploadAssetAsync(client, item.Path, info.Name,
                     fileCreated, info.LastWriteTimeUtc, false, token, SidecarFor(item.Path),
                     pairId,
-                    n => { sent += n; p.AddBytes(n); });
+                    n => p.AddBytes(n));
 
                 // A server-side duplicate still records its asset id. That asset is still filed
                 // into the album, so the selection gathers in one place.
