@@ -106,10 +106,10 @@ public static class PhotoDetector
             var points = ConvexHull(Outline(blob, w));
             if (points.Count < 3) continue;
 
-            var (cx, cy, a, b, angle) = MinAreaRect(points);
+            var (cx, cy, width, height, angle) = MinAreaRect(points);
             // The seam split works on brightness, independently of the mask. It catches touching
             // prints whose combined outline is still a clean rectangle.
-            var pieces = SplitAtSeams(luma, w, h, dpi, cx, cy, a, b, angle, 0).ToList();
+            var pieces = SplitAtSeams(luma, w, h, dpi, cx, cy, width, height, angle, 0).ToList();
             // A single piece is the unchanged rectangle, so no refit is needed.
             if (pieces.Count > 1)
             {
@@ -366,7 +366,7 @@ public static class PhotoDetector
 
         var best = new[] { BestCut(items, grid, minPiece, byV: true, fillOut),
             BestCut(items, grid, minPiece, byV: false, fillOut) }
-            .OrderBy(c => c.balance).ThenByDescending(c => c.fill).First();
+            .OrderBy(c => c.continuity).ThenByDescending(c => c.fill).First();
         // Unless the cut raises the fill by at least 0.03, the blob stays whole. This stops the
         // recursion from slicing a single irregular print.
         if (best.fill < fillOut + 0.03)
@@ -405,7 +405,7 @@ public static class PhotoDetector
     /// <summary>The cut along one axis whose line is least continuous across,
     /// computed with prefix sums: one pass counts and spans the pixels in each
     /// line, then every candidate cut's fill is an O(1) lookup.</summary>
-    private static (bool byV, int at, double fill, double balance) BestCut(
+    private static (bool byV, int at, double fill, double continuity) BestCut(
         List<int> items, UvGrid grid, int minPiece, bool byV, double fill)
     {
         var pts = grid.Uv;
@@ -431,14 +431,14 @@ public static class PhotoDetector
             lineMin[i] = Math.Min(lineMin[i], b);
             lineMax[i] = Math.Max(lineMax[i], b);
         }
-        var count = new (long N, int Lo, int Hi, int First)[span + 1];
-        count[0] = (0, int.MaxValue, int.MinValue, -1);
+        var prefix = new (long N, int Lo, int Hi, int First)[span + 1];
+        prefix[0] = (0, int.MaxValue, int.MinValue, -1);
         for (var i = 0; i < span; i++)
         {
-            count[i + 1] = (count[i].N + n[i],
-                Math.Min(count[i].Lo, lineMin[i]),
-                Math.Max(count[i].Hi, lineMax[i]),
-                count[i].First < 0 && n[i] > 0 ? i : count[i].First);
+            prefix[i + 1] = (prefix[i].N + n[i],
+                Math.Min(prefix[i].Lo, lineMin[i]),
+                Math.Max(prefix[i].Hi, lineMax[i]),
+                prefix[i].First < 0 && n[i] > 0 ? i : prefix[i].First);
         }
         var suffix = new (int Lo, int Hi, int Last)[span + 1];
         suffix[span] = (int.MaxValue, int.MinValue, -1);
@@ -448,8 +448,8 @@ public static class PhotoDetector
 
         // If no cut qualifies, fill stays 0, and GuillotineSplit's improvement test then keeps the
         // region whole.
-        var best = (byV, 0, fill: 0.0, balance: double.MaxValue);
-        var cross = count[span].Hi - count[span].Lo + 1;
+        var best = (byV, 0, fill: 0.0, continuity: double.MaxValue);
+        var cross = prefix[span].Hi - prefix[span].Lo + 1;
         // Last occupied line before each cut, and first occupied line from it on.
         var before = new int[span + 1];
         before[0] = -1;
@@ -462,25 +462,25 @@ public static class PhotoDetector
         for (var cut = minPiece; cut <= span - minPiece; cut++)
         {
             // A cut with every point on one side would produce an empty piece.
-            if (count[cut].N == 0 || count[cut].N == count[span].N) continue;
+            if (prefix[cut].N == 0 || prefix[cut].N == prefix[span].N) continue;
             // The box of the left part runs from its first to its last occupied line, across the
             // full cross-extent of that part. Empty lines next to the cut add no area.
-            var left = (long)(before[cut] - count[cut].First + 1) * (count[cut].Hi - count[cut].Lo + 1);
+            var left = (long)(before[cut] - prefix[cut].First + 1) * (prefix[cut].Hi - prefix[cut].Lo + 1);
             var right = (long)(suffix[cut].Last - after[cut] + 1) * (suffix[cut].Hi - suffix[cut].Lo + 1);
             // This is the combined fill of the two boxes. Dividing the total points by their
             // summed areas rewards cuts that remove empty corners.
-            var f = (double)count[span].N / (left + right);
+            var f = (double)prefix[span].N / (left + right);
             if (f < fill + 0.03) continue; // not an improvement worth two photos
             // A seam between two prints is not continuous: few positions across
             // it have matching brightness on both sides.
-            var crossing = grid.SolidCrossing(byV, min + cut, count[span].Lo, count[span].Hi);
+            var crossing = grid.SolidCrossing(byV, min + cut, prefix[span].Lo, prefix[span].Hi);
             var continuity = (double)crossing / cross;
             // If more than a quarter of the line has matching brightness on both sides, the cut
             // runs through one continuous print.
             if (continuity > 0.25) continue;
             // Continuities within 0.02 count as a tie, and the higher fill breaks it.
-            if (continuity < best.Item4 - 0.02
-                || continuity < best.Item4 + 0.02 && f > best.fill)
+            if (continuity < best.continuity - 0.02
+                || continuity < best.continuity + 0.02 && f > best.fill)
                 best = (byV, min + cut, f, continuity);
         }
         return best;
@@ -510,12 +510,12 @@ public static class PhotoDetector
     /// pixels inside the piece's rotated rectangle gives its centre and size.
     /// Null when the mask covers less than a fifth of the piece.</summary>
     private static (double X, double Y, double W, double H)? Refit(bool[] mask, int w, int h,
-        (double cx, double cy, double a, double b) piece, double angle)
+        (double cx, double cy, double width, double height) piece, double angle)
     {
-        var a = angle * Math.PI / 180.0;
-        var (cos, sin) = (Math.Cos(a), Math.Sin(a));
+        var theta = angle * Math.PI / 180.0;
+        var (cos, sin) = (Math.Cos(theta), Math.Sin(theta));
         // Half the diagonal plus one pixel covers the rotated rectangle wherever it is tilted.
-        var reach = (int)Math.Ceiling(Math.Sqrt(piece.a * piece.a + piece.b * piece.b) / 2) + 1;
+        var reach = (int)Math.Ceiling(Math.Sqrt(piece.width * piece.width + piece.height * piece.height) / 2) + 1;
         var minU = double.MaxValue;
         var maxU = double.MinValue;
         var minV = double.MaxValue;
@@ -530,7 +530,7 @@ public static class PhotoDetector
                 var dy = y - piece.cy;
                 var du = dx * cos + dy * sin;
                 var dv = -dx * sin + dy * cos;
-                if (Math.Abs(du) > piece.a / 2 || Math.Abs(dv) > piece.b / 2) continue;
+                if (Math.Abs(du) > piece.width / 2 || Math.Abs(dv) > piece.height / 2) continue;
                 // Extending each pixel by half a pixel makes the extent measure pixel edges rather
                 // than centres, so a single pixel has size 1.
                 minU = Math.Min(minU, du - 0.5);
@@ -542,7 +542,7 @@ public static class PhotoDetector
         }
         // When the mask covers less than 20% of the piece's area, the seam split found brightness
         // change rather than a print.
-        if (count < piece.a * piece.b * 0.2) return null;
+        if (count < piece.width * piece.height * 0.2) return null;
         var mu = (minU + maxU) / 2;
         var mv = (minV + maxV) / 2;
         var (rx, ry) = (mu * cos - mv * sin, mu * sin + mv * cos);
