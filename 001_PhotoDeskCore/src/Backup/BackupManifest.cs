@@ -4,9 +4,9 @@ using Microsoft.Data.Sqlite;
 namespace PhotoDesk.Core.Backup;
 
 /// <summary>
-/// Das Manifest: die Datenbank neben dem Backup (manifest.db). Sie hält je Asset, wohin es
-/// gesichert wurde, mit Prüfsumme, Metadaten und Lösch-/Wiederherstellungsstand, und
-/// protokolliert die einzelnen Backup-Läufe.
+/// Манифест: база рядом с копией (manifest.db). Для каждого ассета хранит, куда он скопирован,
+/// с контрольной суммой, метаданными и состоянием удаления и восстановления, и ведёт журнал
+/// прогонов копирования.
 /// </summary>
 public sealed class BackupManifest
 {
@@ -43,7 +43,7 @@ public sealed class BackupManifest
         return connection;
     }
 
-    /// <summary>Alle bekannten Dateien, nach Asset-Id.</summary>
+    /// <summary>Все известные файлы по id ассета.</summary>
     public Dictionary<string, BackupFile> GetAll()
     {
         using var connection = Open();

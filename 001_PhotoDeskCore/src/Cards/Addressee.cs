@@ -1,7 +1,7 @@
 namespace PhotoDesk.Core.Cards;
 
 /// <summary>
-/// Wer die Karte bekommt.
+/// Кому открытка.
 /// </summary>
 public enum Addressee
 {

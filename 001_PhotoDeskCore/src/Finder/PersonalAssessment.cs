@@ -7,8 +7,8 @@ namespace PhotoDesk.Core.Finder;
 public sealed record PersonalAssessment(int Score, IReadOnlyList<ScoreReason> Reasons);
 
 /// <summary>
-/// Словаря «плохих слов» здесь нет, и не должно появиться. {@code photomix-canon.jpg} — имя
-/// такое же, как у своего снимка; {@code IMG_0123.jpg} — имя из интернета. Поэтому
+/// Словаря «плохих слов» здесь нет, и не должно появиться. <c>photomix-canon.jpg</c> — имя
+/// такое же, как у своего снимка; <c>IMG_0123.jpg</c> — имя из интернета. Поэтому
 /// смысл только в <b>сочетании</b>: данные камеры + оригинальный размер + прислали один раз
 /// → личное; квадратный размер + прислали много раз → спам.
 /// </summary>

@@ -1,4 +1,4 @@
 namespace PhotoDesk.Core.Immich;
 
-/// <summary>Über welchen Weg die App mit dem Server spricht.</summary>
+/// <summary>Каким путём приложение связывается с сервером.</summary>
 public enum ConnectionRoute { None, Local, External }

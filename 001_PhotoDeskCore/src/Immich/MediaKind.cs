@@ -1,20 +1,20 @@
 namespace PhotoDesk.Core.Immich;
 
-/// <summary>Welche Immich-Grafik gebraucht wird.</summary>
+/// <summary>Какое изображение нужно от Immich.</summary>
 public enum MediaKind
 {
-    /// <summary>Vorschaubild für Raster (klein).</summary>
+    /// <summary>Миниатюра для сетки (маленькая).</summary>
     Thumbnail,
 
-    /// <summary>Große Vorschau für die Detailansicht.</summary>
+    /// <summary>Большое превью для просмотра.</summary>
     Preview,
 
-    /// <summary>Gesichtsausschnitt einer Person.</summary>
+    /// <summary>Лицо человека.</summary>
     PersonFace,
 
-    /// <summary>Vorschau ohne Bearbeitung.</summary>
+    /// <summary>Превью без правок.</summary>
     PreviewUnedited,
 
-    /// <summary>Bild in voller Größe, ohne Bearbeitung.</summary>
+    /// <summary>Оригинал в полном размере, без правок.</summary>
     Original,
 }

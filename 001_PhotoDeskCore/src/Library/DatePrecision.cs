@@ -1,4 +1,4 @@
 namespace PhotoDesk.Core.Library;
 
-/// <summary>Wie genau ein Datum angezeigt wird.</summary>
+/// <summary>С какой точностью показывается дата.</summary>
 public enum DatePrecision { Year, Month, Day, Time }

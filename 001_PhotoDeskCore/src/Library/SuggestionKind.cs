@@ -1,4 +1,4 @@
 namespace PhotoDesk.Core.Library;
 
-/// <summary>Art eines Filter-Vorschlags.</summary>
+/// <summary>Вид подсказки фильтра.</summary>
 public enum SuggestionKind { Person, Place, Album }

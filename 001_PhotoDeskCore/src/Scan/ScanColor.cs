@@ -1,4 +1,4 @@
 namespace PhotoDesk.Core.Scan;
 
-/// <summary>Farb- oder Graustufen-Scan.</summary>
+/// <summary>Цветное или серое сканирование.</summary>
 public enum ScanColor { Color, Gray }

@@ -1,4 +1,4 @@
 namespace PhotoDesk.Core.Upload;
 
-/// <summary>Zustand eines Upload-Laufs.</summary>
+/// <summary>Этап загрузки.</summary>
 public enum UploadPhase { Idle, Preparing, WaitingForConfirmation, Uploading, Done, Stopped, Failed }

@@ -1,4 +1,4 @@
 namespace PhotoDesk.Core.Upload;
 
-/// <summary>Stand eines einzelnen Fotos.</summary>
+/// <summary>Состояние одного фото в очереди.</summary>
 public enum UploadState { Pending, Ready, Uploading, Done, Duplicate, Unsupported, Failed }
