@@ -692,11 +692,11 @@ public sealed partial class MainWindow : Window
                 else
                 {
                     // кадр, с которого открывается просмотр, можно задать файлом demo-showcase.txt
-                    string pick = Path.Combine(SettingsStore.DataDir, "demo-showcase.txt");
+                    string showcasePath = Path.Combine(SettingsStore.DataDir, "demo-showcase.txt");
                     // If the file is missing or names an unknown id, IndexOf gives -1 and Math.Max
                     // turns it into the first frame; with an empty list the index is 0 as well.
-                    int open = File.Exists(pick) ? assets.IndexOf(File.ReadAllText(pick).Trim()) : -1;
-                    Navigate(typeof(ViewerPage), new ViewerArgs(assets, Math.Max(0, open)));
+                    int startIndex = File.Exists(showcasePath) ? assets.IndexOf(File.ReadAllText(showcasePath).Trim()) : -1;
+                    Navigate(typeof(ViewerPage), new ViewerArgs(assets, Math.Max(0, startIndex)));
                 }
 
                 break;
@@ -1131,7 +1131,7 @@ public sealed partial class MainWindow : Window
             : e.SourcePageType == typeof(UtilitiesPage) || e.SourcePageType == typeof(BirthdayCardPage) ? "utilities"
             : e.SourcePageType == typeof(BackupPage) || e.SourcePageType == typeof(RestorePage) || e.SourcePageType == typeof(RestoreWizardPage) ? "backup"
             : e.SourcePageType == typeof(TimelinePage) ? "photos"
-            : (string?)null;
+            : null;
 
         // The flag stops Nav_SelectionChanged from navigating again when the selection is set in
         // code; it must be cleared on every path, so it is reset after both branches.

@@ -69,18 +69,18 @@ public sealed partial class CropControl : UserControl
 
     private void Layout()
     {
-        var avail = Root.ActualWidth - Root.Padding.Left - Root.Padding.Right;
+        var availW = Root.ActualWidth - Root.Padding.Left - Root.Padding.Right;
         var availH = Root.ActualHeight - Root.Padding.Top - Root.Padding.Bottom;
         // Before the first layout the size is zero; leaving _image empty makes Render skip until a
         // real size arrives.
-        if (avail <= 0 || availH <= 0)
+        if (availW <= 0 || availH <= 0)
             return;
         // Uniform scale so the whole image fits the padded area; the remaining space is split
         // evenly to center it.
-        var s = Math.Min(avail / _pixelWidth, availH / _pixelHeight);
+        var s = Math.Min(availW / _pixelWidth, availH / _pixelHeight);
         var w = _pixelWidth * s;
         var h = _pixelHeight * s;
-        _image = new Windows.Foundation.Rect((avail - w) / 2, (availH - h) / 2, w, h);
+        _image = new Windows.Foundation.Rect((availW - w) / 2, (availH - h) / 2, w, h);
 
         Img.Width = w;
         Img.Height = h;
@@ -109,12 +109,11 @@ public sealed partial class CropControl : UserControl
         SetLine(ThirdH2, sel.X, sel.Y + sel.Height * 2 / 3, sel.X + sel.Width, sel.Y + sel.Height * 2 / 3);
 
         var corners = Corners(sel);
-        Windows.Foundation.Point[] handlePos = [corners[0], corners[1], corners[2], corners[3]];
         Ellipse[] handles = [Handle0, Handle1, Handle2, Handle3];
         for (var i = 0; i < 4; i++)
         {
-            Canvas.SetLeft(handles[i], handlePos[i].X - handles[i].Width / 2);
-            Canvas.SetTop(handles[i], handlePos[i].Y - handles[i].Height / 2);
+            Canvas.SetLeft(handles[i], corners[i].X - handles[i].Width / 2);
+            Canvas.SetTop(handles[i], corners[i].Y - handles[i].Height / 2);
         }
     }
 

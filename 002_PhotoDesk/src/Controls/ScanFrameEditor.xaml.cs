@@ -126,7 +126,7 @@ public sealed partial class ScanFrameEditor : UserControl
     /// Frames are stored in inches. These two conversions are the only link to overlay pixels, so
     /// every frame must be redrawn whenever _scale changes.
     /// </summary>
-    private Point ToScreen((double X, double Y) in_) => new(in_.X * _scale, in_.Y * _scale);
+    private Point ToScreen((double X, double Y) inches) => new(inches.X * _scale, inches.Y * _scale);
     private (double X, double Y) ToInches(Point p) => (p.X / _scale, p.Y / _scale);
 
     private void Redraw()

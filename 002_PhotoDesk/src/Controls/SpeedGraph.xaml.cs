@@ -67,14 +67,14 @@ public sealed partial class SpeedGraph : UserControl
         // negative, putting the oldest points at negative x.
         var left = _capacity - _samples.Count;
 
-        var line_ = new PointCollection();
+        var linePoints = new PointCollection();
         var fill = new PointCollection();
         for (var i = 0; i < _samples.Count; i++)
         {
             // Values scale into h - 8 pixels; with h = 100 and top 11.5, a value of 10 lands at y
             // = 20.
             var p = new Point((left + i) * step, h - _samples[i] / top * (h - 8));
-            line_.Add(p);
+            linePoints.Add(p);
             fill.Add(p);
         }
 
@@ -85,7 +85,7 @@ public sealed partial class SpeedGraph : UserControl
             fill.Add(new Point(left * step, h));
         }
 
-        Line.Points = line_;
+        Line.Points = linePoints;
         Fill.Points = fill;
     }
 }

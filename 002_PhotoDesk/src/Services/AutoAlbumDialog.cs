@@ -83,14 +83,14 @@ public static class AutoAlbumDialog
                 PersonPicture picture = new() { Width = 56, Height = 56, DisplayName = person.Name };
                 // Tag carries the person id that SelectionChanged reads back with a cast, so every
                 // item added to the list must be a FrameworkElement with a string Tag.
-                StackPanel one = new() { Width = 92, Spacing = 4, Padding = new Thickness(0, 6, 0, 6), Tag = person.Id };
-                one.Children.Add(picture);
-                one.Children.Add(new TextBlock { Text = person.Name, FontSize = 12, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-                one.Children.Add(new TextBlock { Text = Ru.Photos(person.PhotoCount), FontSize = 11, TextAlignment = TextAlignment.Center, Foreground = secondary });
-                list.Items.Add(one);
+                StackPanel cell = new() { Width = 92, Spacing = 4, Padding = new Thickness(0, 6, 0, 6), Tag = person.Id };
+                cell.Children.Add(picture);
+                cell.Children.Add(new TextBlock { Text = person.Name, FontSize = 12, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+                cell.Children.Add(new TextBlock { Text = Ru.Photos(person.PhotoCount), FontSize = 11, TextAlignment = TextAlignment.Center, Foreground = secondary });
+                list.Items.Add(cell);
                 if (selected.Contains(person.Id))
                 {
-                    list.SelectedItems.Add(one);
+                    list.SelectedItems.Add(cell);
                 }
 
                 pictures.Add((picture, person.Id));
@@ -304,9 +304,9 @@ public static class AutoAlbumDialog
                 await AutoAlbumService.SaveAsync(updated, rule != null || addExisting.IsChecked == true, restore.IsChecked == true);
                 changed = true;
             }
-            catch (Exception error2)
+            catch (Exception ex)
             {
-                error.Text = "Не получилось: " + error2.Message;
+                error.Text = "Не получилось: " + ex.Message;
                 args.Cancel = true;
             }
             finally

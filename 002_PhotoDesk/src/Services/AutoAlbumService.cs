@@ -153,13 +153,13 @@ public static class AutoAlbumService
                 // any matching work for it.
                 if (!present.TryGetValue(rule.AlbumId, out var album)) { store.Remove(rule.AlbumId); continue; }
 
-                var (todo, mine) = await Task.Run((Func<(List<string> Todo, List<string> Mine)>)(() =>
+                var (todo, mine) = await Task.Run(() =>
                 {
                     var matches = db.AutoAlbumMatches(rule.Query);
                     var current = db.AlbumAssetIds(rule.AlbumId);
                     return (matches.Where(id => !current.Contains(id) && !rule.Seen.Contains(id)).ToList(),
                             matches.Where(current.Contains).ToList());
-                }));
+                });
                 // Уже состоящее в альбоме — тоже «раз», а не «каждый раз заново»
                 rule.Seen.UnionWith(mine);
 

@@ -131,13 +131,13 @@ public static class CardService
                 box = null;
             }
         }
-        (double Cx, double Cy, double Size) b = box ?? (w / 2.0, h * 0.4, Math.Min(w, h) * 0.8);
+        (double Cx, double Cy, double Size) crop = box ?? (w / 2.0, h * 0.4, Math.Min(w, h) * 0.8);
         // The side is capped at the shorter image side, so the clamps below always have a
         // non-negative range.
-        double size2 = Math.Min(b.Size, Math.Min(w, h));
-        int left = (int)Math.Clamp(b.Cx - (size2 / 2), 0, w - size2);
-        int top = (int)Math.Clamp(b.Cy - (size2 / 2), 0, h - size2);
-        int side = (int)size2;
+        double cropSize = Math.Min(crop.Size, Math.Min(w, h));
+        int left = (int)Math.Clamp(crop.Cx - (cropSize / 2), 0, w - cropSize);
+        int top = (int)Math.Clamp(crop.Cy - (cropSize / 2), 0, h - cropSize);
+        int side = (int)cropSize;
         byte[] cut = new byte[side * side * 4];
         for (int y = 0; y < side; y++)
         {

@@ -92,7 +92,7 @@ public static class DuplicateService
         {
             // A set of the kept photo's albums means each missing album is added only once, even
             // when several copies share it.
-            var keepAlbums = (await Task.Run(() => db.GetAlbumsOfAsset(keep.Id))).Select(a => a.Item1).ToHashSet();
+            var keepAlbums = (await Task.Run(() => db.GetAlbumsOfAsset(keep.Id))).Select(a => a.Id).ToHashSet();
             foreach (var copy in remove)
                 foreach (var (albumId, _) in await Task.Run(() => db.GetAlbumsOfAsset(copy.Id)))
                     if (keepAlbums.Add(albumId))

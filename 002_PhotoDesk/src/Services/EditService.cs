@@ -36,11 +36,9 @@ public static class EditService
 
     public static async Task SetCropAsync(string id, EditState current, NormRect? crop, int width, int height)
     {
-        // Copy so the caller's state is not changed.
-        var state = current with { };
         // A crop that covers the whole photo is stored as no crop, so an otherwise untouched photo
         // counts as empty and its edits are removed.
-        state = state with { Crop = crop is { IsFull: true } ? null : crop };
+        var state = current with { Crop = crop is { IsFull: true } ? null : crop };
         await SaveAsync(id, state, width, height);
     }
 

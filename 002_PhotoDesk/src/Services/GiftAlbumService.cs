@@ -94,14 +94,14 @@ public static class GiftAlbumService
         // empty string that With leaves out.
         var date = years.Count switch { 0 => "", 1 => years[0], _ => years[0] + "–" + years[^1] };
 
-        var json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+        var jsonOptions = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         await File.WriteAllTextAsync(Path.Combine(folder, "album.json"), JsonSerializer.Serialize(
             new Dictionary<string, object>
             {
                 ["v"] = 1,
                 ["title"] = spec.Title.Trim(),
                 ["theme"] = spec.Theme,
-            }.With("subtitle", spec.Subtitle.Trim()).With("date", date).With("photos", photos), json), ct);
+            }.With("subtitle", spec.Subtitle.Trim()).With("date", date).With("photos", photos), jsonOptions), ct);
 
         // Цвет полос состояния — из той же темы, что и у альбома.
         var bar = spec.Theme switch { "light" => "#f6f4ef", "warm" => "#2a1f17", _ => "#111111" };
@@ -117,7 +117,7 @@ public static class GiftAlbumService
                 theme_color = bar,
                 background_color = "#000000",
                 icons = new[] { new { src = "t/" + GiftAlbumSite.FileName(1), sizes = $"{ThumbSide}x{ThumbSide}", type = "image/jpeg" } }
-            }, json), ct);
+            }, jsonOptions), ct);
 
         // The page and service worker ship with the app next to the executable and are copied
         // unchanged into every album.
@@ -232,17 +232,17 @@ public static class GiftAlbumService
         {
             // Bounds are taken in the scaled coordinates, so the 533×400 example is cropped at X
             // 66 to a 400×400 square.
-            var g = Math.Min(width, height);
+            var squareSide = Math.Min(width, height);
             encoder.BitmapTransform.Bounds = new BitmapBounds
             {
-                X = (width - g) / 2,
-                Y = (height - g) / 2,
-                Width = g,
-                Height = g
+                X = (width - squareSide) / 2,
+                Y = (height - squareSide) / 2,
+                Width = squareSide,
+                Height = squareSide
             };
 
-            finalWidth = (int)g;
-            finalHeight = (int)g;
+            finalWidth = (int)squareSide;
+            finalHeight = (int)squareSide;
         }
 
         await encoder.FlushAsync();

@@ -15,7 +15,7 @@ using Windows.Storage.Streams;
 namespace PhotoDesk.Services;
 
 /// <summary>
-/// Копирование фото в буфер (раздел 18.8): кладём его как ФАЙЛ,
+/// Копирование фото в буфер: кладём его как ФАЙЛ,
 /// чтобы в чатах Telegram/WhatsApp и в Word оно ложилось как полноценное фото,
 /// плюс битмап с учтённой ориентацией для вставок «как изображения».
 /// </summary>
@@ -51,14 +51,14 @@ public static class PhotoClipboard
         }
         // The bitmap always comes from re-encoded bytes with orientation applied, while the file
         // keeps the original bytes, so pasting as a file keeps full quality and metadata.
-        var up = orig is null ? null : await UprightJpegAsync(orig);
-        if (up is null)
+        var upright = orig is null ? null : await UprightJpegAsync(orig);
+        if (upright is null)
         {
             var preview = await AppServices.Media.GetAsync(id, MediaKind.Preview)
                 ?? throw new InvalidOperationException("Фото ещё не загружено, а связи с сервером нет.");
             // If the preview cannot be re-encoded either, its raw bytes go on the clipboard as the
             // bitmap.
-            up = await UprightJpegAsync(preview) ?? preview;
+            upright = await UprightJpegAsync(preview) ?? preview;
             // The preview replaces the file only when there is no original; a downloaded original
             // that failed to re-encode is still written as the file.
             if (orig is null) { orig = preview; name = Path.GetFileNameWithoutExtension(name) + ".jpg"; }
@@ -73,14 +73,14 @@ public static class PhotoClipboard
         var path = Path.Combine(clip, string.Concat(name.Split(Path.GetInvalidFileNameChars())));
         await File.WriteAllBytesAsync(path, orig);
         var bmp = new InMemoryRandomAccessStream();
-        await bmp.WriteAsync(up.AsBuffer());
+        await bmp.WriteAsync(upright.AsBuffer());
         // The stream is rewound to zero, otherwise the clipboard would read from the end and get
         // an empty bitmap.
         bmp.Seek(0);
         var content = new DataPackage { RequestedOperation = DataPackageOperation.Copy };
         content.SetBitmap(RandomAccessStreamReference.CreateFromStream(bmp));
-        var files = await StorageFile.GetFileFromPathAsync(path);
-        content.SetStorageItems([files]);
+        var file = await StorageFile.GetFileFromPathAsync(path);
+        content.SetStorageItems([file]);
         Clipboard.SetContent(content);
         Clipboard.Flush(); // достаём содержимое из процесса — вставят и после закрытия PhotoDesk
     }
@@ -131,8 +131,8 @@ public static class PhotoClipboard
         flyout.Items.Add(copy);
         if (!isVideo)
         {
-            var pinned = GiftPicks.Contains(id);
-            var gift = new MenuFlyoutItem { Text = pinned ? "Убрать из фотоальбома в подарок" : "В фотоальбом в подарок (двойной щелчок)", Icon = new FontIcon { Glyph = pinned ? "\uE738" : "\uE8B9" } };
+            var picked = GiftPicks.Contains(id);
+            var gift = new MenuFlyoutItem { Text = picked ? "Убрать из фотоальбома в подарок" : "В фотоальбом в подарок (двойной щелчок)", Icon = new FontIcon { Glyph = picked ? "\uE738" : "\uE8B9" } };
             gift.Click += (_, _) => Toast(target.XamlRoot, GiftPicks.Message(GiftPicks.Toggle(id)), 2600);
             flyout.Items.Add(gift);
         }

@@ -23,7 +23,7 @@ public static class SignIn
                 break;
             }
             catch (ImmichApiException e) when (e.Status is
-                System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.Unauthorized) // #41: 400 или 401 — неверные логин и/или пароль.
+                System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.Unauthorized) // 400 или 401 — неверные логин и/или пароль.
             {
                 error = "Неверный email или пароль.";
                 break; // неверный пароль одинаков на обоих адресах
