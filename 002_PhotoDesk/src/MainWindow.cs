@@ -635,7 +635,7 @@ public sealed partial class MainWindow : Window
                 Navigate(typeof(DateFixPage));
                 break;
             case "stamps":
-                Navigate(typeof(DateFixPage), "stamps");
+                Navigate(typeof(DateFixPage), DateFixPage.StampsMode);
                 break;
             case "duplicates":
                 Navigate(typeof(DuplicatesPage));
@@ -647,7 +647,7 @@ public sealed partial class MainWindow : Window
                 Navigate(typeof(PeoplePage));
                 break;
             case "people-dups":
-                Navigate(typeof(PeoplePage), "duplicates");
+                Navigate(typeof(PeoplePage), PeoplePage.DuplicatesTab);
                 break;
             case "gift-album":
                 // первый человек из сводки

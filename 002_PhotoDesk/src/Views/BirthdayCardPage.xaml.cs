@@ -187,13 +187,13 @@ public sealed partial class BirthdayCardPage : Page
             image => CardService.UploadAsync(image, $"Открытка {DateTime.Now:yyyy-MM-dd HH-mm-ss}.jpg"));
 
     /// <summary>Растрирует открытку в её настоящем размере и передаёт пиксели дальше.</summary>
-    private async Task RunAsync(string done, Func<(byte[] Bgra, int Width, int Height), Task> action)
+    private async Task RunAsync(string successMessage, Func<(byte[] Bgra, int Width, int Height), Task> action)
     {
         CopyButton.IsEnabled = UploadButton.IsEnabled = false;
         try
         {
             await action(await CardService.RenderAsync(CardRoot, (int)CardRoot.Width, (int)CardRoot.Height));
-            Show(InfoBarSeverity.Success, done);
+            Show(InfoBarSeverity.Success, successMessage);
         }
         catch (Exception ex)
         {

@@ -26,10 +26,10 @@ namespace PhotoDesk.Views
 
         Border Place(string path, string title, string caption, HashSet<string> chosen, bool removable)
         {
-            var count = new TextBlock { MaxWidth = 260, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap,
+            var status = new TextBlock { MaxWidth = 260, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap,
                 Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"], Foreground = (Brush)Application.Current.Resources["AccentTextFillColorPrimaryBrush"] };
             var bar = new ProgressBar { Maximum = 100, Margin = new Thickness(0, 4, 0, 0), Visibility = Visibility.Collapsed };
-            _placeViews[path] = (count, bar);
+            _placeViews[path] = (status, bar);
 
             var check = new CheckBox { Tag = path, IsChecked = chosen.Contains(path), MinWidth = 0,
                 Content = new StackPanel { MinWidth = 180, Children =
@@ -37,7 +37,7 @@ namespace PhotoDesk.Views
                     new TextBlock { Text = title, Style = (Style)Application.Current.Resources["BodyStrongTextBlockStyle"] },
                     new TextBlock { Text = caption, MaxWidth = 260, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap,
                         Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"], Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"] },
-                    count, bar
+                    status, bar
                 } } };
             ToolTipService.SetToolTip(check, path);
             check.Click += (_, _) => { SaveChecked(); UpdateStartButton(); };

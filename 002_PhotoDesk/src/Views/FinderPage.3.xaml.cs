@@ -68,14 +68,14 @@ public sealed partial class FinderPage : Page
         if (_all.Count > 0) ShowResults();
     }
 
-    internal static string KindName(FoundKind kind, bool short_ = false) => kind switch
+    internal static string KindName(FoundKind kind, bool brief = false) => kind switch
     {
-        FoundKind.Camera => short_ ? "с камеры" : "С камеры и телефона",
-        FoundKind.Messenger => short_ ? "мессенджер" : "Из мессенджеров",
-        FoundKind.Screenshot => short_ ? "скриншот" : "Скриншоты",
-        FoundKind.Scan => short_ ? "скан" : "Сканы",
-        FoundKind.Picture => short_ ? "картинка" : "Другие картинки",
-        _ => short_ ? "мусор" : "Значки и мусор",
+        FoundKind.Camera => brief ? "с камеры" : "С камеры и телефона",
+        FoundKind.Messenger => brief ? "мессенджер" : "Из мессенджеров",
+        FoundKind.Screenshot => brief ? "скриншот" : "Скриншоты",
+        FoundKind.Scan => brief ? "скан" : "Сканы",
+        FoundKind.Picture => brief ? "картинка" : "Другие картинки",
+        _ => brief ? "мусор" : "Значки и мусор",
     };
 
     /// <summary>Название статуса для чипа отбора (null — «Все»).</summary>
@@ -93,11 +93,11 @@ public sealed partial class FinderPage : Page
     {
         // Header totals count everything found except junk and ignore the status, kind and lane
         // filters; junk is reported separately as the difference from _all.
-        var memberTotal = _all.Where(f => f.Kind != FoundKind.Junk).ToList();
-        int notInLib = memberTotal.Count(f => f.Status == FoundStatus.New);
-        int inLib = memberTotal.Count(f => f.Status == FoundStatus.InLibrary);
-        int unverified = memberTotal.Count(f => f.Status is FoundStatus.Unchecked or FoundStatus.Checking);
-        int junk = _all.Count - memberTotal.Count;
+        var nonJunk = _all.Where(f => f.Kind != FoundKind.Junk).ToList();
+        int notInLib = nonJunk.Count(f => f.Status == FoundStatus.New);
+        int inLib = nonJunk.Count(f => f.Status == FoundStatus.InLibrary);
+        int unverified = nonJunk.Count(f => f.Status is FoundStatus.Unchecked or FoundStatus.Checking);
+        int junk = _all.Count - nonJunk.Count;
 
         // With nothing found the filters and grid are hidden; the status text is only written when
         // no search is running (_cts is null), so progress text isn't overwritten.
@@ -109,8 +109,8 @@ public sealed partial class FinderPage : Page
             return;
         }
 
-        int phone = memberTotal.Count(f => f.Status == FoundStatus.New && f.Kind == FoundKind.Camera);
-        if (_cts is null) StatusText.Text = $"Найдено {Ru.Photos(memberTotal.Count)}: нет в библиотеке — {notInLib.ToString("N0", Lang.Culture)}{(phone > 0 ? $" (с камеры и телефона — {phone.ToString("N0", Lang.Culture)})" : "")}, уже есть — {inLib.ToString("N0", Lang.Culture)}{(unverified > 0 ? $", не проверено — {unverified.ToString("N0", Lang.Culture)}" : "")}{(junk > 0 ? $". Значков и прочего мусора: {junk.ToString("N0", Lang.Culture)}." : ".")}{(_searchedAt is { } u ? $" Поиск от {u.ToLocalTime().ToString("d MMMM, HH:mm", CultureInfo.GetCultureInfo("ru-RU"))}." : "")}";
+        int phone = nonJunk.Count(f => f.Status == FoundStatus.New && f.Kind == FoundKind.Camera);
+        if (_cts is null) StatusText.Text = $"Найдено {Ru.Photos(nonJunk.Count)}: нет в библиотеке — {notInLib.ToString("N0", Lang.Culture)}{(phone > 0 ? $" (с камеры и телефона — {phone.ToString("N0", Lang.Culture)})" : "")}, уже есть — {inLib.ToString("N0", Lang.Culture)}{(unverified > 0 ? $", не проверено — {unverified.ToString("N0", Lang.Culture)}" : "")}{(junk > 0 ? $". Значков и прочего мусора: {junk.ToString("N0", Lang.Culture)}." : ".")}{(_searchedAt is { } u ? $" Поиск от {u.ToLocalTime().ToString("d MMMM, HH:mm", CultureInfo.GetCultureInfo("ru-RU"))}." : "")}";
         if (_cts is null) CurrentText.Text = "";
 
         // — Панель: отбор по статусу (Нет в библиотеке / Уже в библиотеке / Ещё не сверены / Не проверены / Все).
@@ -119,10 +119,10 @@ public sealed partial class FinderPage : Page
         foreach (var status in new FoundStatus?[] { FoundStatus.New, FoundStatus.InLibrary, FoundStatus.Checking, FoundStatus.Unchecked, null })
         {
             int n = byKind.Count(f => status == null || f.Status == status);
-            bool pastUnverified = status is FoundStatus.Checking or FoundStatus.Unchecked;
+            bool unverifiedChip = status is FoundStatus.Checking or FoundStatus.Unchecked;
             // The Checking and Unverified chips are hidden when empty, unless one of them is the
             // current filter, so the user can still see and leave the active choice.
-            if (pastUnverified && n == 0 && _status != status) continue;
+            if (unverifiedChip && n == 0 && _status != status) continue;
             var b = new ToggleButton
             {
                 Content = $"{StatusName(status)} · {n.ToString("N0", Lang.Culture)}",
@@ -163,22 +163,22 @@ public sealed partial class FinderPage : Page
         RefreshCounts(shown);
 
         // — Папки: сверху всегда «Все», дальше — по убыванию.
-        var byFiltered = shown.Where(f => _lane == null || LaneOf(f) == _lane).ToList();
+        var inLane = shown.Where(f => _lane == null || LaneOf(f) == _lane).ToList();
         int searchedRoots = CheckedRoots().Count;
         var rows = new List<FinderFolderRow>
         {
-            new("", "Все папки", $"{searchedRoots} {Ru.Plural(searchedRoots, "место", "места", "мест")} поиска", Ru.Photos(byFiltered.Count)),
+            new("", "Все папки", $"{searchedRoots} {Ru.Plural(searchedRoots, "место", "места", "мест")} поиска", Ru.Photos(inLane.Count)),
         };
         // Folders are grouped case-insensitively, largest first, ties broken by path.
-        foreach (var kv in byFiltered.GroupBy(f => f.Folder, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).ThenBy(g => g.Key))
+        foreach (var folder in inLane.GroupBy(f => f.Folder, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).ThenBy(g => g.Key))
         {
             // A root such as "C:\" has no file name, so the full path is used instead.
-            string name = Path.GetFileName(kv.Key); if (name is null or "") name = kv.Key;
-            string parent = Path.GetDirectoryName(kv.Key) ?? "";
-            int cam = kv.Count(f => f.Kind == FoundKind.Camera);
+            string name = Path.GetFileName(folder.Key); if (name is null or "") name = folder.Key;
+            string parent = Path.GetDirectoryName(folder.Key) ?? "";
+            int cam = folder.Count(f => f.Kind == FoundKind.Camera);
             // The camera share is shown only when a folder is mixed; it is omitted when it is 0 or
             // covers the whole folder.
-            rows.Add(new(kv.Key, name, parent, Ru.Photos(kv.Count()) + (cam > 0 && cam < kv.Count() ? $", с камеры — {cam}" : "")));
+            rows.Add(new(folder.Key, name, parent, Ru.Photos(folder.Count()) + (cam > 0 && cam < folder.Count() ? $", с камеры — {cam}" : "")));
         }
 
         // Handler is detached while the list is refilled and the selection set, so these
@@ -207,6 +207,6 @@ public sealed partial class FinderPage : Page
         var sel = _folderRows.FirstOrDefault(x => x.Path.Equals(_folder, StringComparison.OrdinalIgnoreCase)) ?? _folderRows[0];
         FolderList.SelectedItem = sel;
         FolderList.SelectionChanged += FolderList_SelectionChanged;
-        ShowFolder(sel, byFiltered, live);
+        ShowFolder(sel, inLane, live);
     }
 }

@@ -38,5 +38,5 @@ public sealed partial class UtilitiesPage : Page
     /// page to open in date-stamping mode, so dropping it lands on plain date fixing.
     /// </summary>
     private void StampDates_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
-        => Frame.Navigate(typeof(DateFixPage), "stamps");
+        => Frame.Navigate(typeof(DateFixPage), DateFixPage.StampsMode);
 }

@@ -56,7 +56,7 @@ public sealed class PersonTile(PersonInfo person) : LazyPicture
     public string Title => PeoplePage.NameOf(Person);
 
     public string Details => Ru.Photos(Person.Photos)
-        + (Person.BirthDate is { } d ? $" · {d.ToString("d MMM yyyy", PeoplePage.Ru)}" : "");
+        + (Person.BirthDate is { } d ? $" · {d.ToString("d MMM yyyy", PeoplePage.RuCulture)}" : "");
 
     public ImageSource? Face
     {

@@ -46,7 +46,7 @@ public sealed class PersonSide(PersonInfo person) : LazyPicture
                     ? $", {first}"
                     : $", {first}–{Person.LastYear}"
                 : ""),
-        Person.BirthDate is { } b ? "родился(ась) " + b.ToString("d MMMM yyyy", PeoplePage.Ru) : null,
+        Person.BirthDate is { } b ? "родился(ась) " + b.ToString("d MMMM yyyy", PeoplePage.RuCulture) : null,
         Person.IsHidden ? "скрыт(а) в Immich" : null
     }.Where(x => x != null));
 }

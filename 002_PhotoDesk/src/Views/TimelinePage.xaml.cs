@@ -74,12 +74,12 @@ public sealed partial class TimelinePage : Page
         }
         // Only the first 2000 people are looked up; selected people outside that set are left out
         // of the list, and if none match, the generic wording is used.
-        var people = (await AppServices.Library.GetPeopleSummaryAsync(2000))
+        var names = (await AppServices.Library.GetPeopleSummaryAsync(2000))
             .Where(p => rule.PersonIds.Contains(p.Id)).Select(p => p.Name).ToList();
-        var who = people.Count == 0 ? "выбранных людей" : string.Join(rule.RequireAll ? " и " : ", ", people);
+        var who = names.Count == 0 ? "выбранных людей" : string.Join(rule.RequireAll ? " и " : ", ", names);
         // "Together" wording only applies when two or more named people must all appear; with one
         // name, "and" would read wrongly.
-        var text = rule.RequireAll && people.Count > 1
+        var text = rule.RequireAll && names.Count > 1
             ? "Пополняется автоматически фото, где вместе: " + who
             : "Пополняется автоматически фото: " + who;
         if (rule.LastAddedUtc is { } stamp)

@@ -50,7 +50,7 @@ public sealed partial class WelcomePage : Microsoft.UI.Xaml.Controls.Page, IBack
         ErrorBar.IsOpen = false;
         try
         {
-            var (ok, error) = await SignIn.RunAsync(LocalUrlBox.Text.Trim(), ExternalUrlBox.Text.Trim(), EmailBox.Text.Trim(), PasswordBox.Password);
+            var (_, error) = await SignIn.RunAsync(LocalUrlBox.Text.Trim(), ExternalUrlBox.Text.Trim(), EmailBox.Text.Trim(), PasswordBox.Password);
             if (error is not null)
             {
                 ErrorBar.Message = error;

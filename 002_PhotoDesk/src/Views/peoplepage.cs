@@ -14,7 +14,7 @@ namespace PhotoDesk.Views;
 public sealed partial class PeoplePage : Page
 {
     public const string DuplicatesTab = "duplicates";
-    public static readonly System.Globalization.CultureInfo Ru = new("ru-RU");
+    public static readonly System.Globalization.CultureInfo RuCulture = new("ru-RU");
     private bool _pairsLoaded;
     private CancellationTokenSource? _cts;
     private List<PersonTile> _people = [];
@@ -208,7 +208,7 @@ public sealed partial class PeoplePage : Page
             Header = "День рождения",
             Visibility = births.Count > 1 ? Visibility.Visible : Visibility.Collapsed,
         };
-        foreach (var b in births) birthChoice.Items.Add(b.Value.ToString("d MMMM yyyy", Ru));
+        foreach (var b in births) birthChoice.Items.Add(b.Value.ToString("d MMMM yyyy", RuCulture));
         birthChoice.SelectedIndex = 0;
         var error = new TextBlock
         {
