@@ -57,11 +57,8 @@ public sealed partial class CullPage : Page, IBackHandler
             // Each lambda gets its own copy. Without it, every lambda would capture the single
             // loop variable and see its value after the loop ends.
             var stars = n;
-            // Number1–Number5 are 49–53 and NumberPad1–NumberPad5 are 97–101 in VirtualKey, so 48
-            // + n and 96 + n map n to the top-row digit and the keypad digit. For example, n = 3
-            // gives 51 (Number3) and 99 (NumberPad3).
-            AddShortcut((VirtualKey)(48 + n), () => OnDigit(stars));
-            AddShortcut((VirtualKey)(96 + n), () => OnDigit(stars));
+            AddShortcut(VirtualKey.Number0 + n, () => OnDigit(stars));
+            AddShortcut(VirtualKey.NumberPad0 + n, () => OnDigit(stars));
         }
 
         // Clearing the rating never auto-advances, so the photo stays on screen.

@@ -419,11 +419,9 @@ public sealed partial class DateFixPage : Page, IBackHandler
     private async Task InitSearchPanelAsync()
     {
         var counts = AppServices.Library.Db is { } db
-            ? await Task.Run(() => (WithCamera: db.GetPhotoIdsForStampSearch(true).Count, All: db.GetPhotoIdsForStampSearch(false).Count))
-            : (WithCamera: 0, All: 0);
-        // The text says "without camera" but takes the count from GetPhotoIdsForStampSearch(true),
-        // the same flag RunAsync receives for that scope.
-        ScopeNoCamera.Content = $"Фото без данных камеры — сканы, копии, фото из мессенджеров ({counts.WithCamera:N0}, около {Minutes(counts.WithCamera)})";
+            ? await Task.Run(() => (WithoutCamera: db.GetPhotoIdsForStampSearch(true).Count, All: db.GetPhotoIdsForStampSearch(false).Count))
+            : (WithoutCamera: 0, All: 0);
+        ScopeNoCamera.Content = $"Фото без данных камеры — сканы, копии, фото из мессенджеров ({counts.WithoutCamera:N0}, около {Minutes(counts.WithoutCamera)})";
         ScopeAll.Content = $"Вся библиотека ({counts.All:N0}, около {Minutes(counts.All)})";
         // Index 0 is the no-camera scope and index 1 is the whole library. Search_Click and
         // SearchRestart_Click read any index other than 1 as no-camera, including -1 for no

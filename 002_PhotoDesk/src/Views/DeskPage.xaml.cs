@@ -686,7 +686,7 @@ public sealed partial class DeskPage : Page, IBackHandler
                 1 => $"{date} {sortedYears[0]} · {Ru.Years(DateTime.Now.Year - sortedYears[0])} назад",
                 _ => $"{date} · {string.Join(", ", sortedYears.SkipLast(1))} и {sortedYears[^1]}",
             };
-            var caption2 = new StackPanel
+            var captionPanel = new StackPanel
             {
                 Width = width,
                 Spacing = 6,
@@ -697,8 +697,8 @@ public sealed partial class DeskPage : Page, IBackHandler
                 },
             };
             // Ниже всех снимков, но с тем же полем: не у самого края картинки.
-            Microsoft.UI.Xaml.Controls.Canvas.SetTop(caption2, height - 56 - captionHeight + 30);
-            canvas.Children.Add(caption2);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(captionPanel, height - 56 - captionHeight + 30);
+            canvas.Children.Add(captionPanel);
         }
     }
 

@@ -362,10 +362,9 @@ public sealed partial class GiftAlbumPage : Page
             target += " " + DateTime.Now.ToString("yyyy-MM-dd HH-mm", System.Globalization.CultureInfo.InvariantCulture);
         await RunAsync(async ct =>
         {
-            var folder = target;
-            await GiftAlbumService.BuildAsync(spec, folder, PhotoProgress("Готовлю фото"), ct);
+            await GiftAlbumService.BuildAsync(spec, target, PhotoProgress("Готовлю фото"), ct);
             Show(InfoBarSeverity.Success,
-                $"Альбом сохранён в папку «{folder}». Его можно выложить на любой сайт как есть — откроется index.html.");
+                $"Альбом сохранён в папку «{target}». Его можно выложить на любой сайт как есть — откроется index.html.");
         });
     }
 

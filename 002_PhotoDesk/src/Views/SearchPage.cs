@@ -538,6 +538,6 @@ public sealed partial class SearchPage
     /// on, whole thousands with remainders dropped, so 12345 gives "12 тыс.".
     /// </summary>
     static string PhotoCountText(int photos) => photos < 10000
-        ? photos.ToString("N0", new System.Globalization.CultureInfo("ru-RU"))
+        ? photos.ToString("N0", RuCulture)
         : $"{photos / 1000} тыс.";
 }

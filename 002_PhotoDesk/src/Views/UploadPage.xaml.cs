@@ -185,9 +185,8 @@ public sealed partial class UploadPage : Page
         // The bar runs from 0 to 1. For example, 30 MB sent of 120 MB gives 0.25, and the value is
         // capped at 1 in case more bytes are sent than counted. With nothing counted to send, the
         // bar shows full only after completion.
-        var fraction = p.BytesToSend > 0 ? Math.Min(1, (double)p.BytesSent / p.BytesToSend)
+        Bar.Value = p.BytesToSend > 0 ? Math.Min(1, (double)p.BytesSent / p.BytesToSend)
             : p.Phase == UploadPhase.Done ? 1 : 0;
-        Bar.Value = fraction;
         // During upload this shows uploaded/to-upload. While hashing, before ToUpload is known, it
         // shows hashed/to-prepare instead.
         FilesValue.Text = p.ToUpload > 0 ? $"{p.Uploaded:N0} / {p.ToUpload:N0}"

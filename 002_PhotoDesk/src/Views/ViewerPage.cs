@@ -106,10 +106,9 @@ public sealed partial class ViewerPage : Page, IBackHandler
             // A copy per iteration, so each handler keeps its own number and not the final value
             // of the loop.
             var stars = n;
-            // Digit virtual-key codes equal the ASCII codes of '0'–'9', so '0' + n is the top-row
-            // key for n. Zero removes the rating.
-            AddShortcut((Windows.System.VirtualKey)('0' + n), () => SetRating(stars == 0 ? null : stars, fromKey: true));
-            AddShortcut((Windows.System.VirtualKey)(Windows.System.VirtualKey.NumberPad0 + n), () => SetRating(stars == 0 ? null : stars, fromKey: true));
+            // Zero removes the rating.
+            AddShortcut(Windows.System.VirtualKey.Number0 + n, () => SetRating(stars == 0 ? null : stars, fromKey: true));
+            AddShortcut(Windows.System.VirtualKey.NumberPad0 + n, () => SetRating(stars == 0 ? null : stars, fromKey: true));
         }
         BuildStars();
         AddShortcut(Windows.System.VirtualKey.Z, UndoTrash, Windows.System.VirtualKeyModifiers.Control);
@@ -182,10 +181,10 @@ public sealed partial class ViewerPage : Page, IBackHandler
             e.Handled = true;
             return;
         }
-        var inSurface = e.Key is Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Right;
+        var isArrow = e.Key is Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Right;
         // Arrows belong to the cropper, the enhance sliders and text fields whenever those are
         // active.
-        if (!inSurface || IsCropping || IsEnhancing || FocusManager.GetFocusedElement(XamlRoot) is TextBox or RichEditBox)
+        if (!isArrow || IsCropping || IsEnhancing || FocusManager.GetFocusedElement(XamlRoot) is TextBox or RichEditBox)
             return;
         Step(e.Key == Windows.System.VirtualKey.Right ? 1 : -1);
         e.Handled = true;
@@ -738,7 +737,7 @@ public sealed partial class ViewerPage : Page, IBackHandler
             Foreground = (Brush)Application.Current.Resources["AccentTextFillColorPrimaryBrush"] });
         var text = new StackPanel { Spacing = 2 };
         text.Children.Add(new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, IsTextSelectionEnabled = true });
-        if (!string.IsNullOrEmpty(subtitle)) text.Children.Add(new TextBlock { Text = subtitle, TextWrapping = TextWrapping.Wrap, Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"], Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"], IsTextSelectionEnabled = true });
+        if (!string.IsNullOrEmpty(subtitle)) text.Children.Add(new TextBlock { Text = subtitle, TextWrapping = TextWrapping.Wrap, Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"], Foreground = SecondaryBrush, IsTextSelectionEnabled = true });
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
         InfoContent.Children.Add(row);
