@@ -23,12 +23,17 @@ public sealed partial class MapPage : Page
     public MapPage()
     {
         InitializeComponent();
-        // Новая выгрузка библиотеки — новые точки.
-        AppServices.Library.LibraryChanged += () => { if (_mapReady) _ = SendPointsAsync(); };
     }
+
+    // Новая выгрузка библиотеки — новые точки.
+    void OnLibraryChanged() { if (_mapReady) _ = SendPointsAsync(); }
+
+    // The subscription lives while the page is shown, so a page left behind is not kept alive by the service.
+    protected override void OnNavigatedFrom(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e) => AppServices.Library.LibraryChanged -= OnLibraryChanged;
 
     protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
     {
+        AppServices.Library.LibraryChanged += OnLibraryChanged;
         if (!AppServices.Library.HasData)
         {
             ShowMessage("Карта станет доступна после первой синхронизации библиотеки.");
