@@ -42,6 +42,13 @@ public sealed class QueuesTests : IDisposable
         Assert.Equal(1, store.Enqueue([a], null, UploadStore.SourceWatch, confirmed: false));
         var again = store.Get(UploadState.Pending).Single(i => i.Path == a);
         Assert.Equal((first.Id, 15L, (string?)null, (string?)null, UploadStore.SourceWatch), (again.Id, again.Size, again.Sha1, again.AssetId, again.Source));
+
+        var c = NewFile("c.jpg");
+        store.Enqueue([c], null, UploadStore.SourceManual, confirmed: false);
+        store.SetState(store.Get().Single(i => i.Path == c).Id, UploadState.Ready);
+        Assert.Equal(1, store.Enqueue([c], "found", UploadStore.SourceFinder, confirmed: true));
+        Assert.Equal(0, store.Enqueue([c], null, UploadStore.SourceManual, confirmed: false));
+        Assert.EndsWith("c.jpg:Pending+@found", States(store));
     }
 
     [Fact]

@@ -63,13 +63,16 @@ CREATE INDEX IF NOT EXISTS ix_items_state ON items (state);
 
             using (var check = conn.CreateCommand())
             {
-                check.CommandText = "SELECT size, modified, state FROM items WHERE path = $p";
+                check.CommandText = "SELECT size, modified, state, confirmed FROM items WHERE path = $p";
                 check.Parameters.AddWithValue("$p", path);
                 using var reader = check.ExecuteReader();
                 // A row is skipped only when size and write time match exactly and it has not
-                // failed; a failed row with unchanged size and time is queued again.
+                // failed; a failed row with unchanged size and time is queued again, and so is a
+                // row still waiting unconfirmed when this add is confirmed.
                 if (reader.Read() && reader.GetInt64(0) == info.Length && reader.GetString(1) == modified
-                    && reader.GetString(2) != nameof(UploadState.Failed))
+                    && reader.GetString(2) != nameof(UploadState.Failed)
+                    && !(confirmed && reader.GetInt64(3) == 0
+                         && reader.GetString(2) is nameof(UploadState.Pending) or nameof(UploadState.Ready)))
                 {
                     continue; // unchanged and pending/done → never re-upload
                 }
